@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
-using Brisalin.LANLEVO.PRD.WCF.DataModels.GasStation;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
-using Brisalin.LANLEVO.PRD.Basics.Common;
 using Oracle.DataAccess.Client;
 using System.Data;
 using Brisalin.LANLEVO.PRD.WCF.DataModels.PAMModule;
@@ -14,7 +12,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
     {
       public static int SavePiecework(PieceworkEntity pieceworkendity, SUserInfo sUserInfo)
       { 
-          IDBTransaction idbt = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle_DEV, DataManager.ConnectionString);
+          IDBTransaction idbt = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);
           try
           {
               int iret = 0;

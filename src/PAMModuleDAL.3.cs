@@ -3,15 +3,12 @@ using Brisalin.LANLEVO.PRD.Basics.DataAccess;
 using System.Data;
 using Oracle.DataAccess.Client;
 using Brisalin.LANLEVO.PRD.WCF.DataModels.PAMModule;
-using Oracle.DataAccess.Types;
-using Oracle.DataAccess.Client;
-using System.Data.SqlClient;
 
 using Brisalin.LANLEVO.PRD.Service.DataModels;
 
 namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
 {
-    public class PAMModuleDAL
+    public partial class PAMModuleDAL
     {
         /// <summary>
         /// 新增质量考核方案
@@ -20,7 +17,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
         /// <returns></returns>
         public static int SaveQualityASS(QualityASS qualityASS, SUserInfo sUserInfo)
         {
-            IDBTransaction dba = ClsDbFactory.CreateDBTransaction(DataBaseType.ORACLE, DataManager.ConnectionString);
+            IDBTransaction dba = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);
             try
             {
                 int result = 0;

@@ -11,7 +11,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
     /// Computes and stores monthly piece-rate payroll for one account, working inside a single
     /// database transaction it opens itself.
     /// </summary>
-    public class PAMModuleDAL
+    public partial class PAMModuleDAL
     {
         /// <summary>
         /// 生成计件工资
@@ -21,7 +21,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
         {
                 // Every read and write below goes through this one transaction, so the work-table
                 // copies, the settlement flags and the payroll rows commit or roll back together.
-                IDBTransaction transaction = ClsDbFactory.CreateDBTransaction(DataBaseType.OracleDB, DataManager.ConnectionString);
+                IDBTransaction transaction = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);
             try
             {
                 // Records each staff member already processed, keyed by user ID. A later staff row

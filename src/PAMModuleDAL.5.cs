@@ -1,10 +1,8 @@
 using System;
 using System.Data;
-using System.Data.SqlClient;
 using Oracle.DataAccess.Client;
 
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
-using Brisalin.LANLEVO.PRD.DataAccess.Utility;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
 using Brisalin.LANLEVO.PRD.Service.PAMModuleService;
 namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService

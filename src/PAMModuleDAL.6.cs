@@ -1,10 +1,8 @@
 using Brisalin.LANLEVO.PRD.Service.DataModels;
-using Brisalin.LANLEVO.PRD.Service.DataModels.DataEntity;
 using System;
 using System.Data;
 using System.Linq;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
-using Brisalin.LANLEVO.PRD.Service.DataModels.DataContract.Basic;
 using Oracle.DataAccess.Client;
 
 namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService

@@ -1,23 +1,11 @@
 using System;
-using System.Linq;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
 using System.Data;
 using Oracle.DataAccess.Client;
-using Brisalin.LANLEVO.PRD.Service.Common;
-using WCF.AddExceptionHandling;
-using System.Data.SqlClient;
-using Brisalin.LANLEVO.PRD.Basics.DataAccess.SQLServer;
-using MyWsControlTool;
-using Brisalin.LANLEVO.PRD.Resources;
-using System.ServiceModel;
-using WCF.DataModels.PAM;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
-using Brisalin.LANLEVO.PRD.Basics;
-using Brisalin.LANLEVO.PRD.Resources.PAM;
-using Brisalin.LANLEVO.PRD.Resources.BPA;
 namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
 {
-    public class PAMModuleDAL
+    public partial class PAMModuleDAL
     {
         #region 更改计件开关及处理流程
         /// <summary>

@@ -365,7 +365,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
 	                                new OracleParameter(":WagesTypeID", dr["WagesTypeID"].ToString()) ,
 	                                new OracleParameter(":GoodsID", dr["GoodsID"].ToString())
 	                                };
-                            Sql = @"select 1 from  TP_PAM_GoodsWagesType where GoodsID=:GoodsID and :WagesTypeID=:WagesTypeID ";
+                            Sql = @"select 1 from  TP_PAM_GoodsWagesType where GoodsID=:GoodsID and WagesTypeID=:WagesTypeID ";
                             ds = dbTran.GetSqlResultToDs(Sql, parameters);
                             if (ds != null && ds.Tables[0].Rows.Count > 0)
                             {
