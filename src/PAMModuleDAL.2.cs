@@ -532,7 +532,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                   idbt.Commit();
                   idbt.Disconnect();
               }
-              return iret;
+              return iRet ? -3 : iret;
 
               
           }

@@ -90,7 +90,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                     oraPar = new OracleParameter[]{
                                      new OracleParameter(":QualityRate",item2.QualityRate),
                                      new OracleParameter(":WagesTypeID",item2.WagesTypeID),
-                                     new OracleParameter(":QualityASSTacticsID",item2.QualityASSTacticsID),
+                                     new OracleParameter(":QualityASSTacticsID",QualityASSTacticsID),
                                     };
                                     DataSet ds = dba.GetSqlResultToDs(strSql, oraPar);
                                     if (ds != null && ds.Tables[0].Rows.Count > 0)
@@ -227,7 +227,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                     dba.Disconnect();
                 }
 
-                return result;
+                return IsRepeat ? -3 : result;
             }
             catch (Exception ex)
             {
