@@ -999,7 +999,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                             RepairSubsidy=RepairSubsidy+:RepairSubsidy,
                                             QualityEXA=QualityEXA+:QualityEXA,
                                             AdminEXA=AdminEXA+:AdminEXA,
-                                            ADAmount=AdminEXA+:ADAmount,
+                                            ADAmount=ADAmount+:ADAmount,
                                             TotalAmount=TotalAmount+:TotalAmount
                                         where YYYYMM=:YYYYMM and StaffID=:StaffID 
                                            
@@ -2702,7 +2702,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                             RepairSubsidy=RepairSubsidy+:RepairSubsidy,
                                             QualityEXA=QualityEXA+:QualityEXA,
                                             AdminEXA=AdminEXA+:AdminEXA,
-                                            ADAmount=AdminEXA+:ADAmount,
+                                            ADAmount=ADAmount+:ADAmount,
                                             TotalAmount=TotalAmount+:TotalAmount
                                         where YYYYMM=:YYYYMM and StaffID=:StaffID 
                                            
