@@ -569,6 +569,64 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                     new OracleParameter(":PayPlanID",dsPlan.Tables[0].Rows[p]["PayPlanID"])
                 };
                         DataSet dsQualityASS = dbTrans.GetSqlResultToDs(sqlPiecework, parms);
+                        //考核时间
+                        DataRow[] rwAssessmentTime = dsSetting.Tables[0].Select("SettingCode='01001'");
+                        // Setting 01001 is a number of months. Goods whose
+                        // StartingDate plus this many months is still in the future
+                        // count as new (flag 3); older goods count as old (flag 1). A
+                        // missing setting row makes this index throw.
+                        int intAssessmentTime = Convert.ToInt32(rwAssessmentTime[0]["SettingValue"]);
+                        //n个月内新厂
+
+                        //老厂(超过n个月)
+                        //增加老厂flag  1老厂 3新厂
+
+                        if (!dsProductionDataList.Tables[0].Columns.Contains("GoodsFlag"))
+                        {
+                            dsProductionDataList.Tables[0].Columns.Add("GoodsFlag");
+                            for (int g = 0; g < dsProductionDataList.Tables[0].Rows.Count; g++)
+                            {
+                                // Convert.ToDateTime throws on an empty StartingDate,
+                                // so every goods row here must have one. The scrap
+                                // list below treats an empty StartingDate as new
+                                // goods.
+                                var startingDate = Convert.ToDateTime(dsProductionDataList.Tables[0].Rows[g]["StartingDate"]);
+                                if (startingDate.AddMonths(intAssessmentTime) > DateTime.Now)
+                                {
+                                    dsProductionDataList.Tables[0].Rows[g]["GoodsFlag"] = 3;
+                                }
+                                else
+                                {
+                                    dsProductionDataList.Tables[0].Rows[g]["GoodsFlag"] = 1;
+                                }
+                            }
+                        }
+                        if (!dsResponProcedureList.Tables[0].Columns.Contains("GoodsFlag"))
+                        {
+                            dsResponProcedureList.Tables[0].Columns.Add("GoodsFlag");
+                            for (int g = 0; g < dsResponProcedureList.Tables[0].Rows.Count; g++)
+                            {
+                                if (dsResponProcedureList.Tables[0].Rows[g]["StartingDate"].ToString() != "")
+                                {
+                                    var startingDate = Convert.ToDateTime(dsResponProcedureList.Tables[0].Rows[g]["StartingDate"]);
+                                    if (startingDate.AddMonths(intAssessmentTime) > DateTime.Now)
+                                    {
+                                        dsResponProcedureList.Tables[0].Rows[g]["GoodsFlag"] = 3;
+                                    }
+                                    else
+                                    {
+                                        dsResponProcedureList.Tables[0].Rows[g]["GoodsFlag"] = 1;
+                                    }
+                                }
+                                else
+                                {
+                                    // Scrap whose goods have no StartingDate is treated
+                                    // as new goods (flag 3).
+                                    dsResponProcedureList.Tables[0].Rows[g]["GoodsFlag"] = 3;
+                                }
+                            }
+
+                        }
                         //进行核算
                         for (int q = 0; q < dsUserList.Tables[0].Rows.Count; q++)
                         {
@@ -586,64 +644,6 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                 rwUserGoods = dsProductionDataList.Tables[0].Select(string.Format("UserID={0}", dsUserList.Tables[0].Rows[q]["UserID"].ToString()));
                                 if (rwUserGoods.Length > 0)
                                 {
-                                    //考核时间
-                                    DataRow[] rwAssessmentTime = dsSetting.Tables[0].Select("SettingCode='01001'");
-                                    // Setting 01001 is a number of months. Goods whose
-                                    // StartingDate plus this many months is still in the future
-                                    // count as new (flag 3); older goods count as old (flag 1). A
-                                    // missing setting row makes this index throw.
-                                    int intAssessmentTime = Convert.ToInt32(rwAssessmentTime[0]["SettingValue"]);
-                                    //n个月内新厂
-
-                                    //老厂(超过n个月)
-                                    //增加老厂flag  1老厂 3新厂
-
-                                    if (!dsProductionDataList.Tables[0].Columns.Contains("GoodsFlag"))
-                                    {
-                                        dsProductionDataList.Tables[0].Columns.Add("GoodsFlag");
-                                        for (int g = 0; g < dsProductionDataList.Tables[0].Rows.Count; g++)
-                                        {
-                                            // Convert.ToDateTime throws on an empty StartingDate,
-                                            // so every goods row here must have one. The scrap
-                                            // list below treats an empty StartingDate as new
-                                            // goods.
-                                            var startingDate = Convert.ToDateTime(dsProductionDataList.Tables[0].Rows[g]["StartingDate"]);
-                                            if (startingDate.AddMonths(intAssessmentTime) > DateTime.Now)
-                                            {
-                                                dsProductionDataList.Tables[0].Rows[g]["GoodsFlag"] = 3;
-                                            }
-                                            else
-                                            {
-                                                dsProductionDataList.Tables[0].Rows[g]["GoodsFlag"] = 1;
-                                            }
-                                        }
-                                    }
-                                    if (!dsResponProcedureList.Tables[0].Columns.Contains("GoodsFlag"))
-                                    {
-                                        dsResponProcedureList.Tables[0].Columns.Add("GoodsFlag");
-                                        for (int g = 0; g < dsResponProcedureList.Tables[0].Rows.Count; g++)
-                                        {
-                                            if (dsResponProcedureList.Tables[0].Rows[g]["StartingDate"].ToString() != "")
-                                            {
-                                                var startingDate = Convert.ToDateTime(dsResponProcedureList.Tables[0].Rows[g]["StartingDate"]);
-                                                if (startingDate.AddMonths(intAssessmentTime) > DateTime.Now)
-                                                {
-                                                    dsResponProcedureList.Tables[0].Rows[g]["GoodsFlag"] = 3;
-                                                }
-                                                else
-                                                {
-                                                    dsResponProcedureList.Tables[0].Rows[g]["GoodsFlag"] = 1;
-                                                }
-                                            }
-                                            else
-                                            {
-                                                // Scrap whose goods have no StartingDate is treated
-                                                // as new goods (flag 3).
-                                                dsResponProcedureList.Tables[0].Rows[g]["GoodsFlag"] = 3;
-                                            }
-                                        }
-
-                                    }
                                     //结余产量计数
                                     DataTable dtWagesType = rwUserGoods.CopyToDataTable().DefaultView.ToTable(true, "WagesTypeID");
                                     DataTable dtOldNewFlag = rwUserGoods.CopyToDataTable().DefaultView.ToTable(true, "GoodsFlag");
@@ -1362,10 +1362,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                 dtHaveProduced.Columns.Add("WagesTypeID");
                                 dtHaveProduced.Columns.Add("GoodsFlag");
 
+                                dtHaveProduced.Columns.Add("ProductionDataID", typeof(decimal));
                                 //用来取异常数据
-
-                                DataRow[] rwAssessmentTime = dsSetting.Tables[0].Select("SettingCode='01001'");
-                                int intAssessmentTime = Convert.ToInt32(rwAssessmentTime[0]["SettingValue"]);
 
                                 if (rwUserGoods.Length > 0)
                                 {
@@ -1389,6 +1387,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 rw3["ProcedureID"] = rw2["ProcedureID"];
                                                 rw3["BarCode"] = rw2["BarCode"];
                                                 rw3["WagesTypeID"] = rw2["WagesTypeID"];
+                                                rw3["ProductionDataID"] = rw2["ProductionDataID"];
                                                 // The GoodsFlag here is derived row by row from
                                                 // StartingDate, using the same month threshold as
                                                 // above.
@@ -1410,36 +1409,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                 }
                                 if (dtHaveProduced.Rows.Count > 0)
                                 {
-
-                                    //如果品检品没有老厂标记需要生成
-                                    if (!dsResponProcedureList.Tables[0].Columns.Contains("GoodsFlag"))
-                                    {
-                                        dsResponProcedureList.Tables[0].Columns.Add("GoodsFlag");
-                                        for (int g = 0; g < dsResponProcedureList.Tables[0].Rows.Count; g++)
-                                        {
-                                            if (dsResponProcedureList.Tables[0].Rows[g]["StartingDate"].ToString() != "")
-                                            {
-                                                var startingDate = Convert.ToDateTime(dsResponProcedureList.Tables[0].Rows[g]["StartingDate"]);
-                                                if (startingDate.AddMonths(intAssessmentTime) > DateTime.Now)
-                                                {
-                                                    dsResponProcedureList.Tables[0].Rows[g]["GoodsFlag"] = 3;
-                                                }
-                                                else
-                                                {
-                                                    dsResponProcedureList.Tables[0].Rows[g]["GoodsFlag"] = 1;
-                                                }
-                                            }
-                                            else
-                                            {
-                                                dsResponProcedureList.Tables[0].Rows[g]["GoodsFlag"] = 3;
-                                            }
-                                        }
-
-                                    }
-
                                     var dv1 = dtHaveProduced.DefaultView;
-                                    // dtHaveProduced has no ProductionDataID column, so sorting by
-                                    // it raises an error on the DataView.
                                     dv1.Sort = "ProductionDataID desc";
                                     dtHaveProduced = dv1.ToTable();
                                     //商品品种
@@ -1484,10 +1454,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 }
                                                 procedureids = procedureids.Trim(',');
                                                 // The damage, unqualified and qualified checks read
-                                                // the full production list, which needs its
-                                                // GoodsFlag column. In this branch that column
-                                                // exists only when a PieceType "0" pass has already
-                                                // added it.
+                                                // the GoodsFlag column of the full production list.
                                                 DataRow[] rwDamageSubsidyTotal = dsProductionDataList.Tables[0].Select(string.Format("UserID={0} and ProcedureID in ({1}) and WagesTypeID={2} and GoodsFlag={3}", dsUserList.Tables[0].Rows[q]["UserID"].ToString(),
                                                     procedureids, dtWagesType.Rows[s]["WagesTypeID"],
                                                     dtOldNewFlag.Rows[o]["GoodsFlag"]));
@@ -2292,7 +2259,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                             RepairSubsidy=RepairSubsidy+:RepairSubsidy,
                                             QualityEXA=QualityEXA+:QualityEXA,
                                             AdminEXA=AdminEXA+:AdminEXA,
-                                            ADAmount=AdminEXA+:ADAmount,
+                                            ADAmount=ADAmount+:ADAmount,
                                             TotalAmount=TotalAmount+:TotalAmount
                                         where YYYYMM=:YYYYMM and StaffID=:StaffID 
                                            

@@ -1,0 +1,67 @@
+using System;
+using System.Data;
+using System.Linq;
+using Brisalin.LANLEVO.PRD.Service.PAMModuleService;
+using Xunit;
+
+namespace PAMModuleService.Tests
+{
+    /// <summary>
+    /// Generating payroll for a given period: SavePayPiecework2(Month, Year, start, end). A piece
+    /// is paid at the wage type's standard wage (10) while a tier at or above the pass rate exists.
+    /// </summary>
+    public class PeriodPayrollTests : PayrollTest
+    {
+        private static readonly DateTime Start = new DateTime(2026, 3, 1);
+        private static readonly DateTime End = new DateTime(2026, 3, 20, 23, 59, 59);
+
+        public PeriodPayrollTests()
+        {
+            Exec("insert into TP_PAT_QualityWages values (81, 1, 1, 0, 3)");
+        }
+
+        [Fact]
+        public void PeriodIsGeneratedForTheStaffOfThePlan()
+        {
+            ProduceMarch();
+            Produce("2026-03-25", 31, 72, (21, "1021", 1));
+            Assert.True(PAMModuleDAL.SavePayPiecework2(3, 2026, Start, End, User) > 0);
+
+            DataRow ann = Query("select * from TP_PAR_Piecework where StaffID = 51").Rows.Cast<DataRow>().Single();
+            Assert.Equal((4, 1, 10, 0.9m, 40m), ((int)ann["PieceworkNum"], (int)ann["UnqualifiedNum"], (int)ann["QualityBaseNum"], (decimal)ann["QualityRate"], (decimal)ann["Amount"]));
+            DataTable payroll = Query("select StaffID, Piecework, TotalAmount from TP_PAR_Payroll where YYYYMM = '202603' order by StaffID");
+            Assert.Equal(new[] { (51, 40m, 40m), (52, 30m, 30m) }, payroll.Rows.Cast<DataRow>().Select(r => ((int)r[0], (decimal)r[1], (decimal)r[2])));
+            Assert.Equal(End, Scalar("select EndDate from TP_PAR_PayrollAccount where YYYYMM = '202603'"));
+            Assert.Equal(End, Scalar("select DateValue from TP_MST_SystemDate where SystemDateType = 5"));
+
+            Assert.Equal(-99, PAMModuleDAL.SavePayPiecework2(3, 2026, Start, End, User));
+            Assert.Equal(2L, Scalar("select count(*) from TP_PAR_Payroll"));
+        }
+
+        [Fact]
+        public void GradedProcedureTacticPaysEarlierRecordsOfABarcode()
+        {
+            Exec("update TP_PAT_Piecework set PieceType = 1");
+            Produce("2026-03-10", 31, 71, (1, "1001", 1), (2, "1002", 1));
+            Produce("2026-03-11", 33, 71, (3, "1001", 1));
+            PAMModuleDAL.SavePayPiecework2(3, 2026, Start, End, User);
+
+            DataRow ann = Query("select PieceworkNum, QualityBaseNum, Amount from TP_PAR_Piecework where StaffID = 51").Rows.Cast<DataRow>().Single();
+            Assert.Equal((1, 1, 15m), ((int)ann[0], (int)ann[1], (decimal)ann[2]));
+            Assert.Equal(15m, Scalar("select TotalAmount from TP_PAR_Payroll where StaffID = 51"));
+        }
+    
+        [Fact]
+        public void PayrollRowAddedToLaterKeepsNoAdjustment()
+        {
+            Exec(@"insert into TP_MST_User values (75, 'Ann too', 'U75');
+                   insert into TP_MST_UserStaff values (75, 51);
+                   insert into TP_PAD_AdminEXA (StaffID, Amount, AuditStatus, AccountID, ValueFlag, SettlementFlag) values (51, 5, 0, 1, 1, 0)");
+            ProduceMarch();
+            PAMModuleDAL.SavePayPiecework2(3, 2026, Start, End, User);
+
+            DataRow ann = Query("select AdminEXA, ADAmount, TotalAmount from TP_PAR_Payroll where StaffID = 51").Rows[0];
+            Assert.Equal((10m, 0m, 50m), ((decimal)ann[0], (decimal)ann[1], (decimal)ann[2]));
+        }
+    }
+}
