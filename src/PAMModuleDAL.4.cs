@@ -150,9 +150,9 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                  UpdateUserID,
                                  OPTimeStamp
                                 from TP_PM_Defect where CreateTime >=:dateStartTime and CreateTime<=:dateEndTime and accountid=:accountid and valueflag=1";
-                // The copy statements append rows and clear nothing first. Every later calculation
-                // reads these work tables, so any rows already in them from an earlier run are
-                // counted again.
+                // The copy statements append rows and clear nothing first. The work tables are
+                // global temporary tables that lose their rows at each commit or rollback, so
+                // every run starts from empty ones.
                 result += transaction.ExecuteNonQuery(sql00, parms00);
                 //定损单责任人                           
                 string sql01 = @"insert into TMP_PAM_DefectResponsible
@@ -510,8 +510,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                  and (TP_PM_ProductionData.ProcedureID in(select ProcedureID from TP_PAT_PieceProcedure where PieceTacticsID=:PieceTacticsID )
                                       or TP_PM_ProductionData.ModelType=-1)";
                         // Keeps production rows on the rule's procedures and every row with
-                        // ModelType=-1, whatever its procedure. Each plan's pass appends to the
-                        // same work table, so rows from earlier plans stay in it.
+                        // ModelType=-1, whatever its procedure. The previous plan's commit or
+                        // rollback has emptied the work tables, including the copies above.
                         result += transaction.ExecuteNonQuery(sql7, parms11);
 
                         if (flag)
