@@ -23,14 +23,13 @@ namespace Oracle.DataAccess.Client
             Value = value;
         }
 
+        // The value's own type decides how it is sent (see OracleCommand), as Oracle converts it.
         public OracleParameter(string parameterName, OracleDbType type, object value, ParameterDirection direction)
             : this(parameterName, value)
         {
-            OracleDbType = type;
             Direction = direction;
         }
 
-        public OracleDbType? OracleDbType { get; set; }
         public string ParameterName { get; set; }
         public object Value { get; set; }
         public ParameterDirection Direction { get; set; } = ParameterDirection.Input;
