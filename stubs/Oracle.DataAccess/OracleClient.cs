@@ -12,7 +12,7 @@ using NpgsqlTypes;
 
 namespace Oracle.DataAccess.Client
 {
-    public sealed class OracleConnection : IDisposable
+    public sealed class OracleConnection
     {
         internal readonly NpgsqlConnection Npgsql;
 
@@ -25,7 +25,6 @@ namespace Oracle.DataAccess.Client
         public void Open() => Npgsql.Open();
         public void Close() => Npgsql.Close();
         public OracleTransaction BeginTransaction() => new OracleTransaction(Npgsql.BeginTransaction());
-        public void Dispose() => Npgsql.Dispose();
     }
 
     public sealed class OracleTransaction : IDisposable
