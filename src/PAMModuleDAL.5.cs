@@ -256,7 +256,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                     {
                         string strSql = @"UPDATE TP_PAR_Payroll SET " +
                             " ADAmount = :ADAmount, " +
-                            " TotalAmount =TotalAmount+:ADAmount, " +
+                            " TotalAmount =TotalAmount-ADAmount+:ADAmount, " +
                             " Remarks = :Remarks " +
                             " WHERE YYYYMM = :YYYYMM and StaffID = :StaffID and AuditStatus=0";
 

@@ -63,7 +63,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                     // setting of 31 in February 2023 gives a period ending 28 Feb 23:59:59 and
                     // starting 29 Jan 00:00:59 (one month back, plus one day).
                     int maxDay = DateTime.DaysInMonth(Year, Month);
-                    if (dataSet.Tables[0].Rows[0]["SettingValue"].ToString() == "月末")
+                    if (dataSet.Tables[0].Rows[0]["SettingValue"].ToString() == "月末" || dataSet.Tables[0].Rows[0]["SettingValue"].ToString() == "0")
                     {
                         dateStartTime = new DateTime(Year, Month, 1);
                         // Month-end mode covers the first day of the month through the last second

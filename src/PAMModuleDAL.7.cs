@@ -69,9 +69,9 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                     if (ds_Date != null && ds_Date.Tables[0].Rows.Count > 0)
                     {
                         int days = DateTime.DaysInMonth(year, month);
-                        // "月末" selects the whole calendar month: 202402 gives 2024-02-01 00:00:00
-                        // to 2024-02-29 23:59:59.
-                        if (ds_Date.Tables[0].Rows[0]["SettingValue"].ToString() == "月末")
+                        // "月末" or "0" selects the whole calendar month: 202402 gives 2024-02-01
+                        // 00:00:00 to 2024-02-29 23:59:59.
+                        if (ds_Date.Tables[0].Rows[0]["SettingValue"].ToString() == "月末" || ds_Date.Tables[0].Rows[0]["SettingValue"].ToString() == "0")
                         {
                             dateStartTime = new DateTime(year, month, 1);
                             dateEndTime = new DateTime(year, month, days, 23, 59, 59);

@@ -127,7 +127,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                     {
                         parameters = new OracleParameter[] { 
 	                    new OracleParameter(":PayPlanID", dr["PayPlanID"].ToString()) ,
-	                     new OracleParameter(":JobsID", dr["JobsID"].ToString())
+	                     new OracleParameter(":JobsID", dr["JobsID"].ToString()) ,
+	                     new OracleParameter(":OldJobsID", dr["JobsID",DataRowVersion.Original].ToString())
 	                 };
                         Sql = @"select 1 from  TP_PAM_JobsPayPlan where jobsid=:JobsID and PayPlanID=:PayPlanID ";
                         ds = dbTran.GetSqlResultToDs(Sql, parameters);
@@ -138,10 +139,9 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                             break;
                         }
                        
-                        // The update matches on PayPlanID alone, so every link of that pay plan
-                        // gets the new JobsID; the check above only stops it when that exact pair
-                        // already exists.
-                        Sql = @"update TP_PAM_JobsPayPlan set JobsID=:JobsID where PayPlanID=:PayPlanID ";
+                        // The update matches the row's original link, so the pay plan's other
+                        // links keep their JobsID.
+                        Sql = @"update TP_PAM_JobsPayPlan set JobsID=:JobsID where PayPlanID=:PayPlanID and JobsID=:OldJobsID ";
                         Result += dbTran.ExecuteNonQuery(Sql, parameters);
 
                     }
@@ -382,7 +382,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                     {
                         parameters = new OracleParameter[] { 
 	                    new OracleParameter(":WagesTypeID", dr["WagesTypeID"].ToString()) ,
-	                     new OracleParameter(":GoodsID", dr["GoodsID"].ToString())
+	                     new OracleParameter(":GoodsID", dr["GoodsID"].ToString()) ,
+	                     new OracleParameter(":OldGoodsID", dr["GoodsID",DataRowVersion.Original].ToString())
 	                 };
                         Sql = @"select 1 from  TP_PAM_GoodsWagesType where GoodsID=:GoodsID and WagesTypeID=:WagesTypeID ";
                         ds = dbTran.GetSqlResultToDs(Sql, parameters);
@@ -393,9 +394,9 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                             break;
                         }
 
-                        // The update matches on WagesTypeID alone, so every link of that wage type
-                        // gets the new GoodsID.
-                        Sql = @"update TP_PAM_GoodsWagesType set GoodsID=:GoodsID where WagesTypeID=:WagesTypeID ";
+                        // The update matches the row's original link, so the wage type's other
+                        // links keep their GoodsID.
+                        Sql = @"update TP_PAM_GoodsWagesType set GoodsID=:GoodsID where WagesTypeID=:WagesTypeID and GoodsID=:OldGoodsID ";
                         Result += dbTran.ExecuteNonQuery(Sql, parameters);
 
                     }

@@ -20,9 +20,12 @@ namespace PAMModuleService.Tests
             Exec("insert into TP_PAT_QualityWages values (81, 1, 1, 0, 3)");
         }
 
-        [Fact]
-        public void PeriodIsGeneratedForTheStaffOfThePlan()
+        [Theory]
+        [InlineData("月末")]
+        [InlineData("0")]
+        public void PeriodIsGeneratedForTheStaffOfThePlan(string settlementDay)
         {
+            Exec($"update TP_MST_SystemSetting set SettingValue = '{settlementDay}'");
             ProduceMarch();
             Produce("2026-03-25", 31, 72, (21, "1021", 1));
             Assert.True(PAMModuleDAL.SavePayPiecework2(3, 2026, Start, End, User) > 0);

@@ -56,6 +56,9 @@ namespace PAMModuleService.Tests
             Assert.Equal(1, PAMModuleDAL.SavePayrollChange(payroll, User));
             DataRow saved = Query("select ADAmount, TotalAmount, Remarks from TP_PAR_Payroll where StaffID = 52").Rows[0];
             Assert.Equal((10m, 16m, "night shifts"), ((decimal)saved[0], (decimal)saved[1], (string)saved[2]));
+            bob["ADAmount"] = 4m;
+            Assert.Equal(1, PAMModuleDAL.SavePayrollChange(payroll, User));
+            Assert.Equal(10m, Scalar("select TotalAmount from TP_PAR_Payroll where StaffID = 52"));
 
             Exec("update TP_PAR_Payroll set AuditStatus = 1");
             Assert.Equal(0, PAMModuleDAL.SavePayrollChange(payroll, User));
@@ -76,9 +79,12 @@ namespace PAMModuleService.Tests
             Assert.Equal("审核通过", PAMModuleDAL.GetPayroll("202603", User).Tables[0].Select("StaffID=51")[0]["AuditStatusName"]);
         }
 
-        [Fact]
-        public void ReopenedMonthGoesBackToTheMonthBefore()
+        [Theory]
+        [InlineData("月末")]
+        [InlineData("0")]
+        public void ReopenedMonthGoesBackToTheMonthBefore(string settlementDay)
         {
+            Exec($"update TP_MST_SystemSetting set SettingValue = '{settlementDay}'");
             PAMModuleDAL.SavePayPiecework(2, 2026, User);
             Exec("update TP_PM_ProductionData set SettlementFlag = 1");
             object february = Scalar("select CreateTime from TP_PAR_PayrollAccount where YYYYMM = '202602'");

@@ -72,15 +72,16 @@ namespace PAMModuleService.Tests
             Assert.Equal(1, PAMModuleDAL.SaveJobsPayPlan(false, links, User));
             Assert.Equal(2L, Scalar("select count(*) from TP_PAM_JobsPayPlan where PayPlanID = 1"));
 
+            Exec("insert into TP_PAM_JobsPayPlan values (13, 2)");
             links = PAMModuleLogic.GetJobsPayPlanInfo(2, User).Tables[0];
-            links.Rows[0]["JobsID"] = 13;
+            links.Select("JobsID=12")[0]["JobsID"] = 11;
             Assert.Equal(1, PAMModuleDAL.SaveJobsPayPlan(true, links, User));
-            Assert.Equal(13, Scalar("select JobsID from TP_PAM_JobsPayPlan where PayPlanID = 2"));
+            Assert.Equal("11,13", Scalar("select string_agg(JobsID::text, ',' order by JobsID) from TP_PAM_JobsPayPlan where PayPlanID = 2"));
 
             links = PAMModuleLogic.GetJobsPayPlanInfo(2, User).Tables[0];
             links.Rows[0].Delete();
             Assert.Equal(1, PAMModuleDAL.SaveJobsPayPlan(true, links, User));
-            Assert.Equal(0L, Scalar("select count(*) from TP_PAM_JobsPayPlan where PayPlanID = 2"));
+            Assert.Equal(1L, Scalar("select count(*) from TP_PAM_JobsPayPlan where PayPlanID = 2"));
         }
 
         [Fact]
@@ -147,6 +148,12 @@ namespace PAMModuleService.Tests
             links.Rows.Add(22, 1);
             Assert.Equal(-3, PAMModuleDAL.SaveGoodsWagesTypeData(false, links, User));
             Assert.Equal(3L, Scalar("select count(*) from TP_PAM_GoodsWagesType"));
+
+            links.Rows.RemoveAt(1);
+            links.AcceptChanges();
+            links.Rows[0]["GoodsID"] = 23;
+            Assert.Equal(1, PAMModuleDAL.SaveGoodsWagesTypeData(true, links, User));
+            Assert.Equal("22,23", Scalar("select string_agg(GoodsID::text, ',' order by GoodsID) from TP_PAM_GoodsWagesType where WagesTypeID = 2"));
 
             Assert.Equal(3, PAMModuleLogic.GetGoodsWagesType(null, null, User).Tables[0].Rows.Count);
             Assert.Equal(2, PAMModuleLogic.GetGoodsWagesType("Glaz", "", User).Tables[0].Rows.Count);
