@@ -344,8 +344,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                 // dsk.
                 result += transaction.ExecuteNonQuery(sql05, parms00);
 
-                // Each active pay plan is settled in turn. The commit or rollback at the end of
-                // each pass ends the transaction that the next pass still uses.
+                // Each active pay plan is settled in turn, all in this one transaction, which is
+                // committed or rolled back once after the last plan.
                 string sqla = "select PayPlanID from TP_PAS_PayPlan where AccountID=:AccountID and ValueFlag=1";
                 OracleParameter[] parms0 = new OracleParameter[1];
                 parms0[0] = new OracleParameter(":AccountID", sUserInfo.AccountID);
@@ -510,8 +510,9 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                  and (TP_PM_ProductionData.ProcedureID in(select ProcedureID from TP_PAT_PieceProcedure where PieceTacticsID=:PieceTacticsID )
                                       or TP_PM_ProductionData.ModelType=-1)";
                         // Keeps production rows on the rule's procedures and every row with
-                        // ModelType=-1, whatever its procedure. The previous plan's commit or
-                        // rollback has emptied the work tables, including the copies above.
+                        // ModelType=-1, whatever its procedure. The previous plan's copy is
+                        // deleted first; the other work tables are kept for every plan.
+                        transaction.ExecuteNonQuery("delete from TMP_PAM_ProductionData", null);
                         result += transaction.ExecuteNonQuery(sql7, parms11);
 
                         if (flag)
@@ -1382,9 +1383,6 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 parms21[19] = new OracleParameter(":PieceTacticsID", UnqualifiedNum);
                                                 result = transaction.ExecuteNonQuery(sqlpie, parms21);
                                             }
-                                            // Trimmed once per wage type, while barcodes keep
-                                            // being added in later passes.
-                                            barcode1 = barcode1.Trim(',');
                                             damageCount = 0;
                                             sumStandardWages = 0;
                                             sumQualityWages = 0;
@@ -1408,7 +1406,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 }
 
                                                 if (procedureStr == "") procedureStr = "0";
-                                                DataRow[] drProcedure = dse.Tables[0].Select("UserID=" + dsf.Tables[0].Rows[i]["UserID"].ToString() + " and  ProcedureID in (" + procedureStr + ")");
+                                                DataRow[] drProcedure = dse.Tables[0].Select("UserID=" + dsf.Tables[0].Rows[i]["UserID"].ToString() + " and WagesTypeID=" + dt1.Rows[m]["WagesTypeID"] + " and  ProcedureID in (" + procedureStr + ")");
                                                 string barcode = "";
                                                 int countBar = 0;
                                                 // TP_PAD_DamageSubsidy records which barcode and
@@ -1534,7 +1532,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 // barcode1 goes into the filter unquoted, so the
                                                 // barcodes must be numeric for the expression to
                                                 // parse.
-                                                DataRow[] drSpecial = dsk.Tables[0].Select("SpecialRepairFlag=1 and GoodsLevelTypeID=4 and WagesTypeID=" + dt1.Rows[m]["WagesTypeID"] + " and barcode in(" + barcode1 + ")");
+                                                DataRow[] drSpecial = dsk.Tables[0].Select("SpecialRepairFlag=1 and GoodsLevelTypeID=4 and WagesTypeID=" + dt1.Rows[m]["WagesTypeID"] + " and barcode in(" + barcode1.Trim(',') + ")");
                                                 if (drSpecial.Length != 0)
                                                 {
                                                     countSpecial = drSpecial.Length;
@@ -1560,7 +1558,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                             int countRepair = 0;
                                             if (!string.IsNullOrEmpty(barcode1))
                                             {
-                                                DataRow[] drRepairRows = dsk.Tables[0].Select("SpecialRepairFlag=1 and GoodsLevelTypeID=5 and WagesTypeID=" + dt1.Rows[m]["WagesTypeID"] + " and barcode in(" + barcode1 + ")");
+                                                DataRow[] drRepairRows = dsk.Tables[0].Select("SpecialRepairFlag=1 and GoodsLevelTypeID=5 and WagesTypeID=" + dt1.Rows[m]["WagesTypeID"] + " and barcode in(" + barcode1.Trim(',') + ")");
                                                 if (drRepairRows.Length != 0)
                                                 {
                                                     countRepair = drRepairRows.Length;
@@ -1756,9 +1754,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 decimal piecework = 0;
                                                 for (int l = 0; l < dsb.Tables[0].Rows.Count; l++)
                                                 {
-                                                    // No GoodsFlag filter is applied here, so every flag
-                                                    // pass counts the same rows.
-                                                    DataRow[] drPiece = dtIn.Select("WagesTypeID=" + dt1.Rows[m]["WagesTypeID"] + " and ProcedureID=" + dsb.Tables[0].Rows[l]["ProcedureID"]);
+                                                    DataRow[] drPiece = dtIn.Select("WagesTypeID=" + dt1.Rows[m]["WagesTypeID"] + " and ProcedureID=" + dsb.Tables[0].Rows[l]["ProcedureID"] + " and GoodsFlag=" + dt2.Rows[b]["GoodsFlag"]);
                                                     if (drPiece.Length != 0)
                                                     {
                                                         foreach (DataRow var in drPiece)
@@ -2009,7 +2005,6 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 parms31[19] = new OracleParameter(":PieceTacticsID", UnqualifiedNum);
                                                 result = transaction.ExecuteNonQuery(sqlpie, parms31);
                                             }
-                                            barcode1 = barcode1.Trim(',');
                                             damageCount = 0;
                                             sumStandardWages = 0;
                                             sumQualityWages = 0;
@@ -2029,7 +2024,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 }
 
                                                 if (procedureStr == "") procedureStr = "0";
-                                                DataRow[] drProcedure = dse.Tables[0].Select("UserID=" + dsf.Tables[0].Rows[i]["UserID"].ToString() + " and  ProcedureID in (" + procedureStr + ")");
+                                                DataRow[] drProcedure = dse.Tables[0].Select("UserID=" + dsf.Tables[0].Rows[i]["UserID"].ToString() + " and WagesTypeID=" + dt1.Rows[m]["WagesTypeID"] + " and  ProcedureID in (" + procedureStr + ")");
                                                 string barcode = "";
                                                 int countBar1 = 0;
                                                 string sqlResultHistory = @"insert into TP_PAD_DamageSubsidy(Barcode,userID) values(:Barcode,:UserID)";
@@ -2136,7 +2131,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                             int countSpecial = 0;
                                             if (!string.IsNullOrEmpty(barcode1))
                                             {
-                                                DataRow[] drSpecial = dsk.Tables[0].Select("SpecialRepairFlag=1 and GoodsLevelTypeID=4 and WagesTypeID=" + dt1.Rows[m]["WagesTypeID"] + " and barcode in(" + barcode1 + ")");
+                                                DataRow[] drSpecial = dsk.Tables[0].Select("SpecialRepairFlag=1 and GoodsLevelTypeID=4 and WagesTypeID=" + dt1.Rows[m]["WagesTypeID"] + " and barcode in(" + barcode1.Trim(',') + ")");
                                                 if (drSpecial.Length != 0)
                                                 {
                                                     countSpecial = drSpecial.Length;
@@ -2159,7 +2154,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                             int countRepair = 0;
                                             if (!string.IsNullOrEmpty(barcode1))
                                             {
-                                                DataRow[] drRepairRows = dsk.Tables[0].Select("SpecialRepairFlag=1 and GoodsLevelTypeID=5 and WagesTypeID=" + dt1.Rows[m]["WagesTypeID"] + " and barcode in(" + barcode1 + ")");
+                                                DataRow[] drRepairRows = dsk.Tables[0].Select("SpecialRepairFlag=1 and GoodsLevelTypeID=5 and WagesTypeID=" + dt1.Rows[m]["WagesTypeID"] + " and barcode in(" + barcode1.Trim(',') + ")");
                                                 if (drRepairRows.Length != 0)
                                                 {
                                                     countRepair = drRepairRows.Length;
@@ -2733,53 +2728,51 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                 dse.Tables[0].AcceptChanges();
                             }
                         }
-                        // Records the period and commits only if the last counted writes reported
-                        // rows; otherwise the plan's work is rolled back.
-                        if (result > 0)
-                        {
-                            //存储记录工资核算情况
-                            string sqlaccount = @"insert into TP_PAR_PayrollAccount
-                                    (
-                                        YYYYMM,
-                                        BeginDate,
-                                        EndDate,
-                                        AccountID,
-                                        CreateUserID
-                                    ) values
-                                    (
-                                        :YYYYMM,
-                                        :BeginDate,
-                                        :EndDate,
-                                        :AccountID,
-                                        :CreateUserID
-                                    )";
-                            OracleParameter[] parmsAccount1 = new OracleParameter[5];
-                            parmsAccount1[0] = new OracleParameter(":YYYYMM", Year.ToString() + (Month.ToString().Length < 2 ? "0" + Month.ToString() : Month.ToString()));
-                            parmsAccount1[1] = new OracleParameter(":BeginDate", dateStartTime);
-                            parmsAccount1[2] = new OracleParameter(":EndDate", dateEndTime);
-                            parmsAccount1[3] = new OracleParameter(":AccountID", sUserInfo.AccountID);
-                            parmsAccount1[4] = new OracleParameter(":CreateUserID", sUserInfo.UserID);
-                            result += transaction.ExecuteNonQuery(sqlaccount, parmsAccount1);
+                    }
+                    // Records the period and commits only if the last counted writes reported
+                    // rows; otherwise every plan's work is rolled back.
+                    if (result > 0)
+                    {
+                        //存储记录工资核算情况
+                        string sqlaccount = @"insert into TP_PAR_PayrollAccount
+                                (
+                                    YYYYMM,
+                                    BeginDate,
+                                    EndDate,
+                                    AccountID,
+                                    CreateUserID
+                                ) values
+                                (
+                                    :YYYYMM,
+                                    :BeginDate,
+                                    :EndDate,
+                                    :AccountID,
+                                    :CreateUserID
+                                )";
+                        OracleParameter[] parmsAccount1 = new OracleParameter[5];
+                        parmsAccount1[0] = new OracleParameter(":YYYYMM", Year.ToString() + (Month.ToString().Length < 2 ? "0" + Month.ToString() : Month.ToString()));
+                        parmsAccount1[1] = new OracleParameter(":BeginDate", dateStartTime);
+                        parmsAccount1[2] = new OracleParameter(":EndDate", dateEndTime);
+                        parmsAccount1[3] = new OracleParameter(":AccountID", sUserInfo.AccountID);
+                        parmsAccount1[4] = new OracleParameter(":CreateUserID", sUserInfo.UserID);
+                        result += transaction.ExecuteNonQuery(sqlaccount, parmsAccount1);
 
-                            //更新当前计件时间 计件时间
-                            sqlaccount = @"update TP_MST_SystemDate set datevalue=sysdate where systemdatetype=2";
-                            // systemdatetype 2 is set to the database clock.
-                            result += transaction.ExecuteNonQuery(sqlaccount, null);
-                            //更新当前计件时间 财务时间
-                            sqlaccount = @"update TP_MST_SystemDate set datevalue=:datevalue where systemdatetype=5";
-                            OracleParameter[] parmsAccount2 = new OracleParameter[1];
-                            parmsAccount2[0] = new OracleParameter(":datevalue", dateEndTime);
-                            result += transaction.ExecuteNonQuery(sqlaccount, parmsAccount2);
-                            // The commit ends the transaction inside the plan loop. The next
-                            // plan's pass then runs on the same transaction object.
-                            transaction.Commit();
-                            transaction.Disconnect();
-                        }
-                        else
-                        {
-                            transaction.Rollback();
-                            transaction.Disconnect();
-                        }
+                        //更新当前计件时间 计件时间
+                        sqlaccount = @"update TP_MST_SystemDate set datevalue=sysdate where systemdatetype=2";
+                        // systemdatetype 2 is set to the database clock.
+                        result += transaction.ExecuteNonQuery(sqlaccount, null);
+                        //更新当前计件时间 财务时间
+                        sqlaccount = @"update TP_MST_SystemDate set datevalue=:datevalue where systemdatetype=5";
+                        OracleParameter[] parmsAccount2 = new OracleParameter[1];
+                        parmsAccount2[0] = new OracleParameter(":datevalue", dateEndTime);
+                        result += transaction.ExecuteNonQuery(sqlaccount, parmsAccount2);
+                        transaction.Commit();
+                        transaction.Disconnect();
+                    }
+                    else
+                    {
+                        transaction.Rollback();
+                        transaction.Disconnect();
                     }
                 }
 

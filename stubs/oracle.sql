@@ -15,8 +15,11 @@ create function decode(anyelement, anyelement, anycompatible, anyelement, anycom
 
 create function instr(text, text) returns int language sql immutable as 'select strpos($1, $2)';
 
-create function add_months(timestamp, int) returns timestamp
-  language sql immutable as 'select $1 + make_interval(months => $2)';
+-- add_months: the last day of a month goes to the last day of the target month, as in Oracle.
+create function add_months(timestamp, int) returns timestamp language sql immutable as
+  'select case when extract(day from $1 + interval ''1 day'') = 1
+     then date_trunc(''month'', $1) + make_interval(months => $2 + 1) - interval ''1 day'' + ($1 - date_trunc(''day'', $1))
+     else $1 + make_interval(months => $2) end';
 
 create function to_char(text) returns text language sql immutable as 'select $1';
 

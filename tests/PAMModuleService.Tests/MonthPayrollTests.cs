@@ -11,6 +11,15 @@ namespace PAMModuleService.Tests
     /// </summary>
     public class MonthPayrollTests : PayrollTest
     {
+        public MonthPayrollTests()
+        {
+            Exec(@"insert into TP_MST_Goods values (22, 'G-200', 'Tank', '2020-01-01'), (23, 'G-300', 'New basin', current_date);
+                   insert into TP_PAM_WagesType (WagesTypeID, WagesTypeName, AccountID, ValueFlag) values (2, 'Tank', 1, 1);
+                   insert into TP_PAM_GoodsWagesType values (22, 2), (23, 1);
+                   insert into TP_PAT_Wages (PieceTacticsID, WagesTypeID, StandardWages, DamageSubsidyRate, DamageSubsidy, RSuperiorCoefficient,
+                     RQualifiedCoefficient, RepairSubsidyRate, RepairSubsidy) values (81, 2, 20, 0.5, 0, 1, 1, 0.1, 0);");
+        }
+
         [Fact]
         public void MonthIsGeneratedForTheStaffOfThePlan()
         {
@@ -68,16 +77,67 @@ namespace PAMModuleService.Tests
                    insert into TP_MST_User values (74, 'Cid', 'U74');
                    insert into TP_MST_UserStaff values (74, 53);
                    insert into TP_PAT_Piecework (PieceTacticsID, PayPlanID, PieceType, PieceTacticsName, PieceCoefficient, DamageFlag, DamageCoefficient,
-                     UnqualifiedFlag, UnqualifiedCoefficient, QualifiedFlag, QualifiedCoefficient, AccountID) values (82, 2, 0, 'Glazing', 1, 0, 0, 1, 0, 1, 0, 1);
+                     UnqualifiedFlag, UnqualifiedCoefficient, QualifiedFlag, QualifiedCoefficient, AccountID) values (82, 2, 0, 'Glazing', 1, 0, 0, 1, 1, 1, 0, 1);
                    insert into TP_PAT_PieceProcedure values (82, 32, 1);");
             ProduceMarch();
-            Produce("2026-03-12", 32, 74, (41, "3001", 1), (42, "3002", 1));
+            Produce("2026-03-12", 32, 74, (41, "3001", 1), (42, "3002", 7));
+            Exec(@"insert into TP_PM_Defect (ProductionDefectID, ProductionDataID, BarCode, GoodsID, DefectUserID, DefectFine, AccountID, ValueFlag, CreateTime)
+                   values (2, 42, '3002', 21, 74, 41, 1, 1, '2026-03-12 11:00')");
             PAMModuleDAL.SavePayPiecework(3, 2026, User);
 
             DataTable payroll = Query("select StaffID, TotalAmount from TP_PAR_Payroll order by StaffID");
-            Assert.Equal(new[] { (51, 8m), (52, 6m), (53, 2m) }, payroll.Rows.Cast<DataRow>().Select(r => ((int)r[0], (decimal)r[1])));
+            Assert.Equal(new[] { (51, 8m), (52, 6m), (53, 1m) }, payroll.Rows.Cast<DataRow>().Select(r => ((int)r[0], (decimal)r[1])));
+            Assert.Equal(1L, Scalar("select count(*) from TP_PAR_PayrollAccount"));
         }
     
+        [Fact]
+        public void RepairSubsidyCountsThePiecesOfEveryWagesType()
+        {
+            Produce("2026-03-10", 31, 71, (1, "1001", 1), (2, "1002", 1), (3, "1003", 1));
+            Exec(@"update TP_PM_ProductionData set GoodsID = 22 where ProductionDataID = 3;
+                   insert into TP_PM_FinishedProduct (BarCode, SpecialRepairFlag, GoodsLevelTypeID, GoodsID, AccountID, ValueFlag, CreateTime) values
+                     ('1001', 1, 4, 21, 1, 1, '2026-03-20'), ('1002', 1, 5, 21, 1, 1, '2026-03-20'), ('1003', 1, 5, 22, 1, 1, '2026-03-20')");
+            PAMModuleDAL.SavePayPiecework(3, 2026, User);
+
+            Assert.Equal(4m, Scalar("select RepairSubsidy from TP_PAR_Payroll where StaffID = 51"));
+        }
+
+        [Fact]
+        public void DamageSubsidyPaysAPieceUnderItsOwnWagesTypeOnly()
+        {
+            Produce("2026-03-10", 31, 71, (1, "1001", 1), (2, "1002", 1));
+            Exec(@"update TP_PM_ProductionData set GoodsID = 22 where ProductionDataID = 2;
+                   insert into TP_PM_ScrapProduct (ScrapProductID, BarCode, GoodsID, GroutingDate, AuditStatus, AccountID, ValueFlag, CreateTime)
+                     values (1, '1001', 21, '2026-03-10', 1, 1, 1, '2026-03-12')");
+            PAMModuleDAL.SavePayPiecework(3, 2026, User);
+
+            Assert.Equal(5m, Scalar("select DamageSubsidy from TP_PAR_Payroll where StaffID = 51"));
+        }
+
+        [Fact]
+        public void GradedTacticCountsEachPieceUnderItsOwnGoodsFlag()
+        {
+            Exec(@"update TP_PAT_Piecework set PieceType = 1;
+                   insert into TP_PAT_QualityWages values (81, 1, 1, 0, 3)");
+            Produce("2026-03-10", 31, 71, (1, "1001", 1), (2, "1002", 1));
+            Produce("2026-03-11", 33, 71, (3, "1001", 1), (4, "1002", 1));
+            Exec("update TP_PM_ProductionData set GoodsID = 23 where BarCode = '1002'");
+            PAMModuleDAL.SavePayPiecework(3, 2026, User);
+
+            Assert.Equal(2L, Scalar("select sum(PieceworkNum) from TP_PAR_Piecework where StaffID = 51"));
+            Assert.Equal(9m, Scalar("select Piecework from TP_PAR_Payroll where StaffID = 51"));
+        }
+
+        [Fact]
+        public void GoodsStartedOnAMonthsLastDayAreNewUntilTheTargetMonthsLastDay()
+        {
+            Exec("update TP_MST_Goods set StartingDate = '2026-02-28' where GoodsID = 21; update TP_PAS_PayPlanSetting set SettingValue = '1'");
+            Produce("2026-03-29", 31, 71, (1, "1001", 1));
+            PAMModuleDAL.SavePayPiecework(3, 2026, User);
+
+            Assert.Equal(1, Scalar("select GoodsFlag from TP_PAR_Piecework where StaffID = 51"));
+        }
+
         [Fact]
         public void PayrollRowsAddedToLaterKeepNoAdjustment()
         {
