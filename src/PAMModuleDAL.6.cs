@@ -1434,7 +1434,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                             for (int p1 = 0; p1 < dsPieceProcedure1.Tables[0].Rows.Count; p1++)
                                             {
                                                 //基础的品种和工序来读取总已产量
-                                                DataRow[] rwPiecework = dtHaveProduced.Select(string.Format("WagesTypeID={0} and ProcedureID={1}", dtWagesType.Rows[s]["WagesTypeID"], dsPieceProcedure1.Tables[0].Rows[p1]["ProcedureID"]));
+                                                DataRow[] rwPiecework = dtHaveProduced.Select(string.Format("WagesTypeID={0} and ProcedureID={1} and GoodsFlag={2}", dtWagesType.Rows[s]["WagesTypeID"], dsPieceProcedure1.Tables[0].Rows[p1]["ProcedureID"], dtOldNewFlag.Rows[o]["GoodsFlag"]));
                                                 if (rwPiecework.Length > 0)
                                                 {
                                                     dPieceworkNum += rwPiecework.Length;
@@ -2164,13 +2164,13 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                             }
                             //员工行政考核计算
                             decimal dSubsidy = 0;
-                            // The admin amounts are all unsettled entries of the staff member,
-                            // with no month filter. This method does not mark them as settled, so
-                            // they are picked up again by every plan and every later month until
-                            // something else sets SettlementFlag.
-                            sqlPiecework = @"select Amount from TP_PAD_AdminEXA where SettlementFlag=0 and StaffID=:StaffID";
+                            // The admin amounts are the staff member's unsettled entries approved
+                            // within the period.
+                            sqlPiecework = @"select Amount from TP_PAD_AdminEXA where SettlementFlag=0 and StaffID=:StaffID and AuditStatus=1 and AuditlDate >=:dateStartTime and AuditlDate<=:dateEndTime";
                             parms = new IDataParameter[] {
-                                                new OracleParameter(":StaffID",dsUserList.Tables[0].Rows[q]["StaffID"])
+                                                new OracleParameter(":StaffID",dsUserList.Tables[0].Rows[q]["StaffID"]),
+                                                new OracleParameter(":dateStartTime",dateStartTime),
+                                                new OracleParameter(":dateEndTime",dateEndTime)
                                             };
                             DataSet dsADmount = dbTrans.GetSqlResultToDs(sqlPiecework, parms);
                             if (dsADmount != null && dsADmount.Tables[0].Rows.Count > 0)
@@ -2279,64 +2279,61 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                             }
                             #endregion
                         }
-                        //写核算表
-                        if (iResult > 0)
-                        {
-                            // This insert fills TP_PAR_PayrollAccount, the table the check at the
-                            // top of the method reads. Once it is committed, any later call for
-                            // the same YYYYMM returns -99 without recalculating.
-                            sqlPiecework = @"insert into TP_PAR_PayrollAccount
-                                    (
-                                        YYYYMM,
-                                        BeginDate,
-                                        EndDate,
-                                        AccountID,
-                                        CreateUserID
-                                    ) values
-                                    (
-                                        :YYYYMM,
-                                        :BeginDate,
-                                        :EndDate,
-                                        :AccountID,
-                                        :CreateUserID
-                                    )";
-                            parms = new IDataParameter[] {
-                       new OracleParameter(":YYYYMM",Year.ToString()+(Month.ToString().Length<2?("0"+Month.ToString()):Month.ToString())),
-                       new OracleParameter(":BeginDate",dateStartTime),
-                       new OracleParameter(":EndDate",dateEndTime),
-                       new OracleParameter(":AccountID",sUserInfo.AccountID),
-                       new OracleParameter(":CreateUserID",sUserInfo.UserID)
-                   };
-                            iResult += dbTrans.ExecuteNonQuery(sqlPiecework, parms);
+                    }
+                    //写核算表
+                    if (iResult > 0)
+                    {
+                        // This insert fills TP_PAR_PayrollAccount, the table the check at the
+                        // top of the method reads. Once it is committed, any later call for
+                        // the same YYYYMM returns -99 without recalculating.
+                        string sqlPiecework = @"insert into TP_PAR_PayrollAccount
+                                (
+                                    YYYYMM,
+                                    BeginDate,
+                                    EndDate,
+                                    AccountID,
+                                    CreateUserID
+                                ) values
+                                (
+                                    :YYYYMM,
+                                    :BeginDate,
+                                    :EndDate,
+                                    :AccountID,
+                                    :CreateUserID
+                                )";
+                        parms = new IDataParameter[] {
+                   new OracleParameter(":YYYYMM",Year.ToString()+(Month.ToString().Length<2?("0"+Month.ToString()):Month.ToString())),
+                   new OracleParameter(":BeginDate",dateStartTime),
+                   new OracleParameter(":EndDate",dateEndTime),
+                   new OracleParameter(":AccountID",sUserInfo.AccountID),
+                   new OracleParameter(":CreateUserID",sUserInfo.UserID)
+               };
+                        iResult += dbTrans.ExecuteNonQuery(sqlPiecework, parms);
 
-                            //修改系统核算时间
-                            sqlPiecework = @"update TP_MST_SystemDate set datevalue=sysdate where systemdatetype=2";
-                            // systemdatetype 2 records when the calculation ran, using the
-                            // database clock.
-                            iResult += dbTrans.ExecuteNonQuery(sqlPiecework, null);
-                            //工资核算系统时间
-                            sqlPiecework = @"update TP_MST_SystemDate set datevalue=:datevalue where systemdatetype=5";
-                            // systemdatetype 5 records the end of the period that was just
-                            // settled.
-                            parms = new IDataParameter[] {
-                       new OracleParameter(":datevalue",dateEndTime)
-                   };
-                            iResult += dbTrans.ExecuteNonQuery(sqlPiecework,parms);
-                            // The commit sits inside the pay-plan loop. The transaction is
-                            // committed and disconnected after the first plan that reaches this
-                            // point, so later plans in the same call run against a connection that
-                            // has already been closed.
-                            dbTrans.Commit();
-                            dbTrans.Disconnect();
-                        }
-                        else
-                        {
-                            // When nothing was written for a plan, the whole transaction is rolled
-                            // back, including the snapshot inserts made into the TMP_PAM tables.
-                            // The connection is then closed before the next plan is processed.
-                            dbTrans.Rollback();
-                            dbTrans.Disconnect();
-                        }
+                        //修改系统核算时间
+                        sqlPiecework = @"update TP_MST_SystemDate set datevalue=sysdate where systemdatetype=2";
+                        // systemdatetype 2 records when the calculation ran, using the
+                        // database clock.
+                        iResult += dbTrans.ExecuteNonQuery(sqlPiecework, null);
+                        //工资核算系统时间
+                        sqlPiecework = @"update TP_MST_SystemDate set datevalue=:datevalue where systemdatetype=5";
+                        // systemdatetype 5 records the end of the period that was just
+                        // settled.
+                        parms = new IDataParameter[] {
+                   new OracleParameter(":datevalue",dateEndTime)
+               };
+                        iResult += dbTrans.ExecuteNonQuery(sqlPiecework,parms);
+                        // One commit after the pay-plan loop keeps every plan's work, and the
+                        // TMP_PAM snapshot they all read, in one transaction.
+                        dbTrans.Commit();
+                        dbTrans.Disconnect();
+                    }
+                    else
+                    {
+                        // When nothing was written, the whole transaction is rolled back,
+                        // including the snapshot inserts made into the TMP_PAM tables.
+                        dbTrans.Rollback();
+                        dbTrans.Disconnect();
                     }
                 }
 

@@ -69,16 +69,7 @@ namespace PAMModuleService.Tests
         [Fact]
         public void EveryActivePayPlanIsPaid()
         {
-            Exec(@"insert into TP_PAS_PayPlan values (2, 'Plan B', 1, 1);
-                   insert into TP_PAS_PayPlanSetting values ('01001', 'New goods months', 2, '3');
-                   insert into TP_MST_Jobs values (12, 'Glazer', 'J02');
-                   insert into TP_PAM_JobsPayPlan values (12, 2);
-                   insert into TP_HR_Staff values (53, 'S03', 'Cid', 12, 1, '2020-01-01', null, null, 1, 1);
-                   insert into TP_MST_User values (74, 'Cid', 'U74');
-                   insert into TP_MST_UserStaff values (74, 53);
-                   insert into TP_PAT_Piecework (PieceTacticsID, PayPlanID, PieceType, PieceTacticsName, PieceCoefficient, DamageFlag, DamageCoefficient,
-                     UnqualifiedFlag, UnqualifiedCoefficient, QualifiedFlag, QualifiedCoefficient, AccountID) values (82, 2, 0, 'Glazing', 1, 0, 0, 1, 1, 1, 0, 1);
-                   insert into TP_PAT_PieceProcedure values (82, 32, 1);");
+            AddPlanB();
             ProduceMarch();
             Produce("2026-03-12", 32, 74, (41, "3001", 1), (42, "3002", 7));
             Exec(@"insert into TP_PM_Defect (ProductionDefectID, ProductionDataID, BarCode, GoodsID, DefectUserID, DefectFine, AccountID, ValueFlag, CreateTime)

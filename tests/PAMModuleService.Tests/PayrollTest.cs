@@ -28,6 +28,22 @@ namespace PAMModuleService.Tests
                    insert into TP_PAT_QualityWages values (81, 1, 0, 0, 1), (81, 1, 0.9, 0, 2);");
         }
 
+        /// <summary>Plan B: job 12 with staff Cid (user 74), its tactic 82 paying procedure 32 at 1 a
+        /// piece, less 1 for each special return charged to him.</summary>
+        protected static void AddPlanB()
+        {
+            Exec(@"insert into TP_PAS_PayPlan values (2, 'Plan B', 1, 1);
+                   insert into TP_PAS_PayPlanSetting values ('01001', 'New goods months', 2, '3');
+                   insert into TP_MST_Jobs values (12, 'Glazer', 'J02');
+                   insert into TP_PAM_JobsPayPlan values (12, 2);
+                   insert into TP_HR_Staff values (53, 'S03', 'Cid', 12, 1, '2020-01-01', null, null, 1, 1);
+                   insert into TP_MST_User values (74, 'Cid', 'U74');
+                   insert into TP_MST_UserStaff values (74, 53);
+                   insert into TP_PAT_Piecework (PieceTacticsID, PayPlanID, PieceType, PieceTacticsName, PieceCoefficient, DamageFlag, DamageCoefficient,
+                     UnqualifiedFlag, UnqualifiedCoefficient, QualifiedFlag, QualifiedCoefficient, AccountID) values (82, 2, 0, 'Glazing', 1, 0, 0, 1, 1, 1, 0, 1);
+                   insert into TP_PAT_PieceProcedure values (82, 32, 1);");
+        }
+
         /// <summary>Production rows of goods 21, grouted and recorded on the given day.</summary>
         protected static void Produce(string day, int procedureID, int userID, params (int ID, string BarCode, int LevelType)[] rows)
         {

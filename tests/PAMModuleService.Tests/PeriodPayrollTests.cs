@@ -53,13 +53,55 @@ namespace PAMModuleService.Tests
             Assert.Equal((1, 1, 15m), ((int)ann[0], (int)ann[1], (decimal)ann[2]));
             Assert.Equal(15m, Scalar("select TotalAmount from TP_PAR_Payroll where StaffID = 51"));
         }
+
+        [Fact]
+        public void GradedTacticCountsEachPieceUnderItsOwnGoodsFlag()
+        {
+            Exec(@"update TP_PAT_Piecework set PieceType = 1;
+                   insert into TP_MST_Goods values (23, 'G-300', 'New basin', current_date);
+                   insert into TP_PAM_GoodsWagesType values (23, 1);");
+            Produce("2026-03-10", 31, 71, (1, "1001", 1), (2, "1002", 1));
+            Produce("2026-03-11", 33, 71, (3, "1001", 1));
+            Produce("2026-03-11", 31, 71, (4, "1002", 1));
+            Exec("update TP_PM_ProductionData set GoodsID = 23 where BarCode = '1002'");
+            PAMModuleDAL.SavePayPiecework2(3, 2026, Start, End, User);
+
+            Assert.Equal(2L, Scalar("select sum(PieceworkNum) from TP_PAR_Piecework where StaffID = 51"));
+            Assert.Equal(30m, Scalar("select Piecework from TP_PAR_Payroll where StaffID = 51"));
+        }
+
+        [Fact]
+        public void CommissionRecordsArePaidInThePeriodTheyWereApprovedIn()
+        {
+            Exec(@"insert into TP_PAD_AdminEXA (StaffID, Amount, AuditStatus, AuditlDate, AccountID, ValueFlag, SettlementFlag) values
+                     (52, 5, 1, '2026-03-15', 1, 1, 0), (52, 7, 0, null, 1, 1, 0), (52, 9, 1, '2026-03-25', 1, 1, 0)");
+            Produce("2026-03-10", 31, 72, (1, "1001", 1));
+            Produce("2026-03-25", 31, 72, (2, "1002", 1));
+            PAMModuleDAL.SavePayPiecework2(3, 2026, Start, End, User);
+            PAMModuleDAL.SavePayPiecework2(4, 2026, End.AddSeconds(1), new DateTime(2026, 4, 20, 23, 59, 59), User);
+
+            Assert.Equal(new[] { 5m, 9m }, Query("select AdminEXA from TP_PAR_Payroll where StaffID = 52 order by YYYYMM").Rows.Cast<DataRow>().Select(r => (decimal)r[0]));
+        }
+
+        [Fact]
+        public void EveryActivePayPlanIsPaidInOneSettlement()
+        {
+            AddPlanB();
+            Produce("2026-03-10", 31, 71, (1, "1001", 1));
+            Produce("2026-03-12", 32, 74, (2, "3001", 1));
+            PAMModuleDAL.SavePayPiecework2(3, 2026, Start, End, User);
+
+            DataTable payroll = Query("select StaffID, TotalAmount from TP_PAR_Payroll order by StaffID");
+            Assert.Equal(new[] { (51, 15m), (52, 0m), (53, 10m) }, payroll.Rows.Cast<DataRow>().Select(r => ((int)r[0], (decimal)r[1])));
+            Assert.Equal(1L, Scalar("select count(*) from TP_PAR_PayrollAccount"));
+        }
     
         [Fact]
         public void PayrollRowAddedToLaterKeepsNoAdjustment()
         {
             Exec(@"insert into TP_MST_User values (75, 'Ann too', 'U75');
                    insert into TP_MST_UserStaff values (75, 51);
-                   insert into TP_PAD_AdminEXA (StaffID, Amount, AuditStatus, AccountID, ValueFlag, SettlementFlag) values (51, 5, 0, 1, 1, 0)");
+                   insert into TP_PAD_AdminEXA (StaffID, Amount, AuditStatus, AuditlDate, AccountID, ValueFlag, SettlementFlag) values (51, 5, 1, '2026-03-15', 1, 1, 0)");
             ProduceMarch();
             PAMModuleDAL.SavePayPiecework2(3, 2026, Start, End, User);
 
