@@ -963,17 +963,24 @@ select a.AdminEXAID,
                 // OPTimeStamp must equal the value the caller read. If the row changed in between,
                 // no row matches, the method returns ExecFailed and nothing is committed. The row
                 // is disabled rather than deleted, so the queries that filter on valueflag 1 stop
-                // returning it.
-                string sql = @"update TP_PAD_AdminEXA a set a.valueflag = '0', a.UpdateUserID=:UpdateUserID  where a.AdminEXAID=:AdminEXAID and a.OPTimeStamp=:OPTimeStamp";
+                // returning it. As in GetAdminEXA, only a record of the caller's account that the
+                // caller created or may see through a purview row of type '4' is matched.
+                string sql = @"update TP_PAD_AdminEXA a set a.valueflag = '0', a.UpdateUserID=:UpdateUserID  where a.AdminEXAID=:AdminEXAID and a.OPTimeStamp=:OPTimeStamp
+   and a.AccountID = :AccountID
+   AND (a.CreateUserID = :UpdateUserID OR EXISTS (SELECT UP.PurviewID
+          FROM TP_MST_UserPurview UP
+         WHERE UP.PurviewType = '4' AND (UP.PurviewID = a.CreateUserID OR UP.PurviewID = -1)
+           AND UP.UserId = :UpdateUserID))";
                 OracleParameter[] param = new OracleParameter[] {
                     new OracleParameter(":AdminEXAID", OracleDbType.Int32, id, ParameterDirection.Input),
                     new OracleParameter(":UpdateUserID", OracleDbType.Int32, sUserInfo.UserID, ParameterDirection.Input),
-                    new OracleParameter(":OPTimeStamp", OracleDbType.TimeStamp, opTimeStamp, ParameterDirection.Input)
+                    new OracleParameter(":OPTimeStamp", OracleDbType.TimeStamp, opTimeStamp, ParameterDirection.Input),
+                    new OracleParameter(":AccountID", OracleDbType.Int32, sUserInfo.AccountID, ParameterDirection.Input)
                 };
                 int i = iTransaction.ExecuteNonQuery(sql, param);
                 ServiceResultEntity result = new ServiceResultEntity();
-                // Zero rows means the id is unknown or the timestamp no longer matches. The
-                // transaction is left uncommitted.
+                // Zero rows means the id is unknown or not the caller's, or the timestamp no longer
+                // matches. The transaction is left uncommitted.
                 if (i <= 0)
                 {
                     result.Status = ServiceResultStatus.ExecFailed;
@@ -1019,8 +1026,14 @@ select a.AdminEXAID,
                 iTransaction = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);
                 // The list is matched as text rather than with IN, so one bound parameter carries
                 // any number of ids. Only rows still at AuditStatus 0 are changed, so records that
-                // were already audited are skipped and not audited a second time.
-                string sql = @"update TP_PAD_AdminEXA a set a.AuditStatus = :AuditStatus, a.Auditor=:UpdateUserID,a.AuditlDate=sysdate, a.UpdateUserID=:UpdateUserID  where INSTR(:AdminEXAIDs, ',' || a.AdminEXAID || ',') > 0 and a.AuditStatus=" + 0;
+                // were already audited are skipped and not audited a second time, and so are
+                // records that the caller may not see in GetAdminEXA.
+                string sql = @"update TP_PAD_AdminEXA a set a.AuditStatus = :AuditStatus, a.Auditor=:UpdateUserID,a.AuditlDate=sysdate, a.UpdateUserID=:UpdateUserID  where INSTR(:AdminEXAIDs, ',' || a.AdminEXAID || ',') > 0 and a.AuditStatus=" + 0 + @"
+   and a.AccountID = :AccountID
+   AND (a.CreateUserID = :UpdateUserID OR EXISTS (SELECT UP.PurviewID
+          FROM TP_MST_UserPurview UP
+         WHERE UP.PurviewType = '4' AND (UP.PurviewID = a.CreateUserID OR UP.PurviewID = -1)
+           AND UP.UserId = :UpdateUserID))";
                 // Both ends are wrapped in commas so that INSTR only matches whole ids. For
                 // example, "3,15" becomes ",3,15,", which contains ",15," but not ",1,", so record
                 // 1 is not picked up through 15. Ids must be separated by commas with no spaces.
@@ -1028,7 +1041,8 @@ select a.AdminEXAID,
                 OracleParameter[] param = new OracleParameter[] {
                     new OracleParameter(":AdminEXAIDs", OracleDbType.Varchar2, ids, ParameterDirection.Input),
                     new OracleParameter(":UpdateUserID", OracleDbType.Int32, sUserInfo.UserID, ParameterDirection.Input),
-                     new OracleParameter(":AuditStatus", OracleDbType.Int32, (int)auditStatus, ParameterDirection.Input)
+                     new OracleParameter(":AuditStatus", OracleDbType.Int32, (int)auditStatus, ParameterDirection.Input),
+                     new OracleParameter(":AccountID", OracleDbType.Int32, sUserInfo.AccountID, ParameterDirection.Input)
                 };
                 int i = iTransaction.ExecuteNonQuery(sql, param);
                 ServiceResultEntity result = new ServiceResultEntity();
@@ -1165,8 +1179,8 @@ values
                 iTransaction = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);
                 // The edit only applies to rows that are still pending (AuditStatus 0), still
                 // active and carry the same timestamp that was read. A record that is audited,
-                // disabled or changed by someone else is left as it is, and the method reports
-                // ExecFailed.
+                // disabled, changed by someone else or not visible to the caller in GetAdminEXA is
+                // left as it is, and the method reports ExecFailed.
                 string sql = @"update tp_pad_adminexa
    set staffid        = :staffid,
        adminexatypeid = :adminexatypeid,
@@ -1176,7 +1190,12 @@ values
  where adminexaid = :adminexaid
    and auditstatus    = " + 0 + @"
    and optimestamp    = :optimestamp
-   and valueflag      = '1'";
+   and valueflag      = '1'
+   and accountid      = :accountid
+   and (createuserid = :updateuserid or exists (select up.purviewid
+          from tp_mst_userpurview up
+         where up.purviewtype = '4' and (up.purviewid = tp_pad_adminexa.createuserid or up.purviewid = -1)
+           and up.userid = :updateuserid))";
                 // Only the first row of the table is used. It must hold adminexaid, staffid,
                 // adminexatypeid, amount, remarks and optimestamp, or the column lookup throws.
                 OracleParameter[] param = new OracleParameter[]{
@@ -1186,7 +1205,8 @@ values
                     new OracleParameter(":amount", OracleDbType.Decimal, dt.Rows[0]["amount"], ParameterDirection.Input),
                      new OracleParameter(":remarks", OracleDbType.NVarchar2, dt.Rows[0]["remarks"], ParameterDirection.Input),
                     new OracleParameter(":updateuserid", OracleDbType.Int32, sUserInfo.UserID, ParameterDirection.Input),
-                     new OracleParameter(":optimestamp", OracleDbType.TimeStamp, dt.Rows[0]["optimestamp"], ParameterDirection.Input)
+                     new OracleParameter(":optimestamp", OracleDbType.TimeStamp, dt.Rows[0]["optimestamp"], ParameterDirection.Input),
+                     new OracleParameter(":accountid", OracleDbType.Int32, sUserInfo.AccountID, ParameterDirection.Input)
                 };
                 int i = iTransaction.ExecuteNonQuery(sql, param);
                 ServiceResultEntity result = new ServiceResultEntity();

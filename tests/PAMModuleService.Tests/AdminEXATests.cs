@@ -15,6 +15,8 @@ namespace PAMModuleService.Tests
     /// </summary>
     public class AdminEXATests : DbTest
     {
+        private static readonly SUserInfo Stranger = new SUserInfo { AccountID = "1", UserID = 9 };
+        private static readonly SUserInfo OtherAccount = new SUserInfo { AccountID = "2", UserID = 7 };
         private readonly int first;
         private readonly int second;
 
@@ -76,6 +78,8 @@ namespace PAMModuleService.Tests
         {
             DataTable record = Record(first);
             record.Rows[0]["Amount"] = 120m;
+            Assert.Equal(ServiceResultStatus.ExecFailed, PAMModuleLogic.EditAdminEXA(record, Stranger).Status);
+            Assert.Equal(ServiceResultStatus.ExecFailed, PAMModuleLogic.EditAdminEXA(record, OtherAccount).Status);
             Assert.Equal(default, PAMModuleLogic.EditAdminEXA(record, User).Status);
             Assert.Equal(120m, Record(first).Rows[0]["Amount"]);
             Assert.Equal(ServiceResultStatus.ExecFailed, PAMModuleLogic.EditAdminEXA(record, User).Status);
@@ -91,7 +95,10 @@ namespace PAMModuleService.Tests
             PAMModuleLogic.EditAdminEXA(record, User);
             Assert.Equal(ServiceResultStatus.ExecFailed, PAMModuleLogic.StopAdminEXAByID(first, stamp, User).Status);
 
-            Assert.Equal(default, PAMModuleLogic.StopAdminEXAByID(first, Record(first).Rows[0]["OPTimeStamp"], User).Status);
+            stamp = Record(first).Rows[0]["OPTimeStamp"];
+            Assert.Equal(ServiceResultStatus.ExecFailed, PAMModuleLogic.StopAdminEXAByID(first, stamp, Stranger).Status);
+            Assert.Equal(ServiceResultStatus.ExecFailed, PAMModuleLogic.StopAdminEXAByID(first, stamp, OtherAccount).Status);
+            Assert.Equal(default, PAMModuleLogic.StopAdminEXAByID(first, stamp, User).Status);
             Assert.Equal(ServiceResultStatus.NotFound, PAMModuleLogic.GetAdminEXAByID(first).Status);
             Assert.Equal(1, Count(new AdminEXAEntity(), User));
         }
@@ -99,6 +106,8 @@ namespace PAMModuleService.Tests
         [Fact]
         public void AuditApprovesPendingRecordsOnly()
         {
+            Assert.Equal(ServiceResultStatus.ErrorData, PAMModuleLogic.AuditAdminEXA(first + "," + second, (AuditStatus)1, Stranger).Status);
+            Assert.Equal(ServiceResultStatus.ErrorData, PAMModuleLogic.AuditAdminEXA(first + "," + second, (AuditStatus)1, OtherAccount).Status);
             Assert.Equal(default, PAMModuleLogic.AuditAdminEXA(first + "," + second, (AuditStatus)1, User).Status);
             DataTable approved = Query("select AuditStatus, Auditor, AuditlDate from TP_PAD_AdminEXA");
             Assert.All(approved.Rows.Cast<DataRow>(), r => Assert.Equal((1, 7, false), ((int)r[0], (int)r[1], r[2] is System.DBNull)));
