@@ -37,14 +37,15 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                 // Turns off the command timeout, because a full month of production data can take
                 // a long time to copy and scan.
                 transaction.IsCommandTimeout = false;     
-                string SqlAccount = "select 1 from TP_PAR_PayrollAccount where YYYYMM=:YYYYMM";
-                OracleParameter[] paramsAccount = new OracleParameter[1];
+                string SqlAccount = "select 1 from TP_PAR_PayrollAccount where YYYYMM=:YYYYMM and AccountID=:AccountID";
+                OracleParameter[] paramsAccount = new OracleParameter[2];
                 // Builds the period key as year plus a two-digit month; for example, Year 2023 and
                 // Month 7 give "202307". The same expression is repeated for every YYYYMM
                 // parameter below and must stay identical, or lookups miss rows.
                 paramsAccount[0] = new OracleParameter(":YYYYMM", Year.ToString()+(Month.ToString().Length<2?"0"+Month.ToString():Month.ToString()));
+                paramsAccount[1] = new OracleParameter(":AccountID", sUserInfo.AccountID);
                 DataSet dsAccount = transaction.GetSqlResultToDs(SqlAccount, paramsAccount);
-                // A period that is already recorded as settled is refused before anything is
+                // A period that the account has already settled is refused before anything is
                 // written, so running the method twice cannot double the amounts.
                 if (dsAccount != null && dsAccount.Tables[0].Rows.Count > 0)
                 {

@@ -33,9 +33,10 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                 dbTrans.IsCommandTimeout = false;
 
                 //查询是否计算过
-                string calculationSql = "select 1 from TP_PAR_PayrollAccount where YYYYMM=:YYYYMM";
+                string calculationSql = "select 1 from TP_PAR_PayrollAccount where YYYYMM=:YYYYMM and AccountID=:AccountID";
                 IDataParameter[] parms = new IDataParameter[] {
-                    new OracleParameter(":YYYYMM",Year.ToString()+(Month.ToString().Length<2?("0"+Month.ToString()):Month.ToString()))
+                    new OracleParameter(":YYYYMM",Year.ToString()+(Month.ToString().Length<2?("0"+Month.ToString()):Month.ToString())),
+                    new OracleParameter(":AccountID",sUserInfo.AccountID)
                 };
                 dataSet = dbTrans.GetSqlResultToDs(calculationSql, parms);
                 //有数据说明已计算过

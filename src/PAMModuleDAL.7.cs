@@ -26,21 +26,22 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                 OracleParameter[] parameters = null;
                 string sql = "";
                 // The same parameter array is reused by the six deletes below, since each binds
-                // only :YYYYMM.
-                sql = "delete from TP_PAR_PayrollAccount where YYYYMM=:YYYYMM ";
+                // only :YYYYMM and :AccountID. Rows of other accounts' staff are kept.
+                sql = "delete from TP_PAR_PayrollAccount where YYYYMM=:YYYYMM and AccountID=:AccountID";
                 parameters = new OracleParameter[] { 
-                    new OracleParameter(":YYYYMM",YYYYMM)
+                    new OracleParameter(":YYYYMM",YYYYMM),
+                    new OracleParameter(":AccountID",sUserInfo.AccountID)
                 };
                 count += dbTransaction.ExecuteNonQuery(sql, parameters);
-                sql = "delete from TP_PAR_Payroll where YYYYMM=:YYYYMM ";
+                sql = "delete from TP_PAR_Payroll where YYYYMM=:YYYYMM and AccountID=:AccountID";
                 count += dbTransaction.ExecuteNonQuery(sql, parameters);
-                sql = "delete from TP_PAR_Piecework where YYYYMM=:YYYYMM ";
+                sql = "delete from TP_PAR_Piecework where YYYYMM=:YYYYMM and StaffID in (select StaffID from TP_HR_Staff where AccountID=:AccountID)";
                 count += dbTransaction.ExecuteNonQuery(sql, parameters);
-                sql = "delete from TP_PAR_DamageSubsidy where YYYYMM=:YYYYMM ";
+                sql = "delete from TP_PAR_DamageSubsidy where YYYYMM=:YYYYMM and StaffID in (select StaffID from TP_HR_Staff where AccountID=:AccountID)";
                 count += dbTransaction.ExecuteNonQuery(sql, parameters);
-                sql = "delete from TP_PAR_RepairSubsidy where YYYYMM=:YYYYMM ";
+                sql = "delete from TP_PAR_RepairSubsidy where YYYYMM=:YYYYMM and StaffID in (select StaffID from TP_HR_Staff where AccountID=:AccountID)";
                 count += dbTransaction.ExecuteNonQuery(sql, parameters);
-                sql = "delete from TP_PAR_QualityASS where YYYYMM=:YYYYMM ";
+                sql = "delete from TP_PAR_QualityASS where YYYYMM=:YYYYMM and StaffID in (select StaffID from TP_HR_Staff where AccountID=:AccountID)";
                 count += dbTransaction.ExecuteNonQuery(sql, parameters);
                 //查询上次计件日期
                 sql = "select * from TP_PAR_PayrollAccount where AccountID=:AccountID order by CreateTime desc";

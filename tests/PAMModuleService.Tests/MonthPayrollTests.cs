@@ -45,7 +45,8 @@ namespace PAMModuleService.Tests
         public void SettledMonthIsRefused()
         {
             ProduceMarch();
-            PAMModuleDAL.SavePayPiecework(3, 2026, User);
+            Exec("insert into TP_PAR_PayrollAccount (YYYYMM, AccountID) values ('202603', 2)");
+            Assert.True(PAMModuleDAL.SavePayPiecework(3, 2026, User) > 0);
             Exec("update TP_PAR_Payroll set Piecework = 100");
             Assert.Equal(-99, PAMModuleDAL.SavePayPiecework(3, 2026, User));
             Assert.Equal(2L, Scalar("select count(*) from TP_PAR_Payroll where Piecework = 100"));

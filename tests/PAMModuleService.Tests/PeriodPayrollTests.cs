@@ -28,13 +28,14 @@ namespace PAMModuleService.Tests
             Exec($"update TP_MST_SystemSetting set SettingValue = '{settlementDay}'");
             ProduceMarch();
             Produce("2026-03-25", 31, 72, (21, "1021", 1));
+            Exec("insert into TP_PAR_PayrollAccount (YYYYMM, AccountID) values ('202603', 2)");
             Assert.True(PAMModuleDAL.SavePayPiecework2(3, 2026, Start, End, User) > 0);
 
             DataRow ann = Query("select * from TP_PAR_Piecework where StaffID = 51").Rows.Cast<DataRow>().Single();
             Assert.Equal((4, 1, 10, 0.9m, 40m), ((int)ann["PieceworkNum"], (int)ann["UnqualifiedNum"], (int)ann["QualityBaseNum"], (decimal)ann["QualityRate"], (decimal)ann["Amount"]));
             DataTable payroll = Query("select StaffID, Piecework, TotalAmount from TP_PAR_Payroll where YYYYMM = '202603' order by StaffID");
             Assert.Equal(new[] { (51, 40m, 40m), (52, 30m, 30m) }, payroll.Rows.Cast<DataRow>().Select(r => ((int)r[0], (decimal)r[1], (decimal)r[2])));
-            Assert.Equal(End, Scalar("select EndDate from TP_PAR_PayrollAccount where YYYYMM = '202603'"));
+            Assert.Equal(End, Scalar("select EndDate from TP_PAR_PayrollAccount where YYYYMM = '202603' and AccountID = 1"));
             Assert.Equal(End, Scalar("select DateValue from TP_MST_SystemDate where SystemDateType = 5"));
 
             Assert.Equal(-99, PAMModuleDAL.SavePayPiecework2(3, 2026, Start, End, User));

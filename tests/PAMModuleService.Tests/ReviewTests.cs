@@ -105,8 +105,13 @@ namespace PAMModuleService.Tests
         [Fact]
         public void ReopeningTheOnlyMonthGoesBackToTheFirstSettlement()
         {
+            Exec(@"insert into TP_HR_Staff (StaffID, StaffName, AccountID, ValueFlag) values (91, 'Other', 2, 1);
+                   insert into TP_PAR_PayrollAccount (YYYYMM, AccountID) values ('202603', 2);
+                   insert into TP_PAR_Payroll (YYYYMM, StaffID, Piecework, DamageSubsidy, RepairSubsidy, QualityEXA, AdminEXA, AccountID) values ('202603', 91, 1, 0, 0, 0, 0, 2);
+                   insert into TP_PAR_Piecework (YYYYMM, StaffID) values ('202603', 91);");
             Assert.True(PAMModuleDAL.ChangePayPiecework("202603", User) > 0);
-            Assert.Equal(0L, Scalar("select count(*) from TP_PAR_Payroll"));
+            Assert.Equal(0L, Scalar("select count(*) from TP_PAR_Payroll where AccountID = 1"));
+            Assert.Equal(3L, Scalar("select (select count(*) from TP_PAR_PayrollAccount) + (select count(*) from TP_PAR_Payroll) + (select count(*) from TP_PAR_Piecework)"));
             Assert.Equal(new DateTime(2000, 1, 1), Scalar("select DateValue from TP_MST_SystemDate where SystemDateType = 2"));
             Assert.Equal(new DateTime(2000, 1, 1, 23, 59, 59), Scalar("select DateValue from TP_MST_SystemDate where SystemDateType = 5"));
         }
