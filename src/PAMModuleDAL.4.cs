@@ -83,15 +83,15 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                             dateEndTime = new DateTime(Year, Month, DayMonth, 23, 59, 59);
                             // The period starts the day after the same cut-off one month earlier.
                             // For example, an end of 25 March 23:59:59 gives a start of 26
-                            // February 23:59:59, so the start keeps the end's time of day.
-                            dateStartTime = dateEndTime.Value.AddMonths(-1).AddDays(1);
+                            // February 00:00:00.
+                            dateStartTime = dateEndTime.Value.AddMonths(-1).AddDays(1).Date;
                         }
                         else
                         {
                             dateEndTime = new DateTime(Year, Month, Convert.ToInt32(dsDate.Tables[0].Rows[0]["SettingValue"]), 23, 59, 59);
                             // Same rule as the clamped case. For example, a cut-off of 20 gives 21
-                            // Feb 23:59:59 through 20 Mar 23:59:59.
-                            dateStartTime = dateEndTime.Value.AddMonths(-1).AddDays(1);
+                            // Feb 00:00:00 through 20 Mar 23:59:59.
+                            dateStartTime = dateEndTime.Value.AddMonths(-1).AddDays(1).Date;
                         }
                     }
                 }

@@ -81,20 +81,20 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                         {
                             // A settlement day past the month's length is clamped to the last day.
                             // Setting 31 with 202302 ends 2023-02-28 23:59:59 and starts
-                            // 2023-01-29 23:59:59.
+                            // 2023-01-29 00:00:00.
                             if (Convert.ToInt32(ds_Date.Tables[0].Rows[0]["SettingValue"]) > days)
                             {
                                 dateEndTime = new DateTime(year, month, days, 23, 59, 59);
-                                // The start keeps the 23:59:59 time of the end date, because
-                                // AddMonths and AddDays do not change the time of day.
-                                dateStartTime = dateEndTime.Value.AddMonths(-1).AddDays(1);
+                                // The start is taken at midnight, as AddMonths and AddDays keep
+                                // the end's time of day.
+                                dateStartTime = dateEndTime.Value.AddMonths(-1).AddDays(1).Date;
                             }
                             else
                             {
-                                // Setting 25 with 202403 gives 2024-02-26 23:59:59 to 2024-03-25
+                                // Setting 25 with 202403 gives 2024-02-26 00:00:00 to 2024-03-25
                                 // 23:59:59.
                                 dateEndTime = new DateTime(year, month, Convert.ToInt32(ds_Date.Tables[0].Rows[0]["SettingValue"]), 23, 59, 59);
-                                dateStartTime = dateEndTime.Value.AddMonths(-1).AddDays(1);
+                                dateStartTime = dateEndTime.Value.AddMonths(-1).AddDays(1).Date;
                             }
                         }
                     }

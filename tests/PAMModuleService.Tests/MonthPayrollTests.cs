@@ -53,12 +53,15 @@ namespace PAMModuleService.Tests
             Assert.Equal(2L, Scalar("select count(*) from TP_PAR_Piecework"));
         }
 
-        [Fact]
-        public void NextMonthCountsOnlyItsOwnProduction()
+        [Theory]
+        [InlineData("月末", "2026-04-01")]
+        [InlineData("20", "2026-03-21")]
+        public void NextMonthCountsOnlyItsOwnProduction(string settlementDay, string firstDay)
         {
+            Exec($"update TP_MST_SystemSetting set SettingValue = '{settlementDay}'");
             ProduceMarch();
             PAMModuleDAL.SavePayPiecework(3, 2026, User);
-            Produce("2026-04-08", 31, 71, (31, "2001", 1));
+            Produce(firstDay, 31, 71, (31, "2001", 1));
             PAMModuleDAL.SavePayPiecework(4, 2026, User);
 
             DataRow ann = Query("select PieceworkNum, Amount from TP_PAR_Piecework where YYYYMM = '202604'").Rows.Cast<DataRow>().Single();

@@ -80,12 +80,14 @@ namespace PAMModuleService.Tests
         }
 
         [Theory]
-        [InlineData("月末")]
-        [InlineData("0")]
-        public void ReopenedMonthGoesBackToTheMonthBefore(string settlementDay)
+        [InlineData("月末", "2026-03-01")]
+        [InlineData("0", "2026-03-01")]
+        [InlineData("20", "2026-02-21")]
+        public void ReopenedMonthGoesBackToTheMonthBefore(string settlementDay, string firstDay)
         {
             Exec($"update TP_MST_SystemSetting set SettingValue = '{settlementDay}'");
             PAMModuleDAL.SavePayPiecework(2, 2026, User);
+            Produce(firstDay, 31, 72, (99, "1099", 1));
             Exec("update TP_PM_ProductionData set SettlementFlag = 1");
             object february = Scalar("select CreateTime from TP_PAR_PayrollAccount where YYYYMM = '202602'");
             object march = Scalar("select TotalAmount from TP_PAR_Payroll where YYYYMM = '202603' and StaffID = 51");
