@@ -24,8 +24,9 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                 IDBTransaction transaction = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);
             try
             {
-                // Records each staff member already processed, keyed by user ID. A later staff row
-                // with the same user ID copies this member's results instead of recomputing them.
+                // Records each staff member already processed in the current plan, keyed by user ID.
+                // A later staff row with the same user ID copies this member's results instead of
+                // recomputing them.
                 DataTable dt = new DataTable();
                 dt.Columns.Add("staffid", typeof(int));
                 dt.Columns.Add("userid", typeof(int));
@@ -353,11 +354,11 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                 DataSet dsa = transaction.GetSqlResultToDs(sqla, parms0);
                 if (dsa != null && dsa.Tables[0].Rows.Count > 0)
                 {
-                    // Loop-wide state, such as the processed-staff table dt and the rows removed
-                    // from dse, is built up by each plan in turn. Plan order therefore affects the
-                    // results.
+                    // The processed-staff table dt is emptied for each plan, so every plan
+                    // computes its own staff's pay.
                     for (int j = 0; j < dsa.Tables[0].Rows.Count; j++)
                     {
+                        dt.Clear();
                         //计件
                         sqla = "select * from TP_PAT_Piecework where accountid=:accountid and valueflag=1 and PayPlanID=:PayPlanID";
                         OracleParameter[] parms = new OracleParameter[2];
@@ -432,7 +433,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                             procedure1 = procedure1 + dsb.Tables[0].Rows[i]["ProcedureID"].ToString() + ",";
                         }
                         // Comma list of every procedure in the rule. It is empty when the rule has
-                        // none, which leaves "in ( )" in the qualified-goods filter.
+                        // none, and the qualified-goods filter then uses "0".
                         procedure1 = procedure1.Trim(',');
 
                         OracleParameter[] parms11 = new OracleParameter[4];
@@ -722,6 +723,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                         decimal sumQualityRate = 0;
                         decimal sumDamageAmount = 0;
                         decimal? sumQualityEXA = 0;
+                        decimal? sumQualityASS = 0;
+                        int len = 1;
 
                         DataSet qualityEXA=null;
                         DataSet payroll=null;
@@ -917,7 +920,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                 result = transaction.ExecuteNonQuery(sqlqua, parms17);
                                 //行政调整
                                 sumQualityEXA = 0;
-                                string sqlqual = "select Amount from TP_PAD_AdminEXA where StaffID=:StaffID and AuditStatus=1 and AuditlDate >=:dateStartTime and AuditlDate<=:dateEndTime";
+                                string sqlqual = "select Amount from TP_PAD_AdminEXA where SettlementFlag=0 and StaffID=:StaffID and AuditStatus=1 and AuditlDate >=:dateStartTime and AuditlDate<=:dateEndTime";
                                 OracleParameter[] parms18 = new OracleParameter[3];
                                 parms18[0] = new OracleParameter(":StaffID", dsf.Tables[0].Rows[i]["StaffID"]);
                                 parms18[1] = new OracleParameter(":dateStartTime", dateStartTime);
@@ -929,9 +932,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                     {
                                         sumQualityEXA =sumQualityEXA+ Convert.ToDecimal(qualityEXA.Tables[0].Rows[k]["Amount"]);
                                     }
-                                    // Marks the adjustments as settled. The sum above does not
-                                    // filter on SettlementFlag, so rows already settled still
-                                    // count.
+                                    // Marks the adjustments as settled, so a later plan of this
+                                    // run does not pay them again.
                                     sqlqual = "update TP_PAD_AdminEXA set SettlementFlag=1 where SettlementFlag=0 and StaffID=:StaffID and AuditStatus=1 and AuditlDate >=:dateStartTime and AuditlDate<=:dateEndTime";
                                     OracleParameter[] parms19 = new OracleParameter[3];
                                     parms19[0] = new OracleParameter(":StaffID", dsf.Tables[0].Rows[i]["StaffID"]);
@@ -1006,18 +1008,18 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                         where YYYYMM=:YYYYMM and StaffID=:StaffID 
                                            
                                        ";
-                                    // When a row already exists, each part is added to itself,
-                                    // since the values read from the row are passed back as the
-                                    // increments. For example, Piecework 100 becomes 200.
-                                    decimal? totalAaccount = Convert.ToDecimal(payroll.Tables[0].Rows[0]["Piecework"]) + Convert.ToDecimal(payroll.Tables[0].Rows[0]["DamageSubsidy"]) + Convert.ToDecimal(payroll.Tables[0].Rows[0]["RepairSubsidy"]) + Convert.ToDecimal(payroll.Tables[0].Rows[0]["QualityEXA"]) + Convert.ToDecimal(payroll.Tables[0].Rows[0]["AdminEXA"]);
+                                    // When a row already exists, the first staff member's amounts
+                                    // for this plan, computed just before, and this staff member's
+                                    // own adjustments are added to it.
+                                    decimal? totalAaccount = sumPiecework + sumDamageSubsidy + sumRepainSubsidy + sumQualityASS / Convert.ToDecimal(len) + sumQualityEXA;
                                     OracleParameter[] parmsInPayroll = new OracleParameter[9];
                                     parmsInPayroll[0] = new OracleParameter(":YYYYMM", OracleDbType.Varchar2, Year.ToString()+(Month.ToString().Length<2?"0"+Month.ToString():Month.ToString()), ParameterDirection.Input);
                                     parmsInPayroll[1] = new OracleParameter(":StaffID", OracleDbType.Int32, dsf.Tables[0].Rows[i]["StaffID"],ParameterDirection.Input);
-                                    parmsInPayroll[2] = new OracleParameter(":Piecework", OracleDbType.Decimal, Convert.ToDecimal(payroll.Tables[0].Rows[0]["Piecework"]), ParameterDirection.Input);
-                                    parmsInPayroll[3] = new OracleParameter(":DamageSubsidy", OracleDbType.Decimal, Convert.ToDecimal(payroll.Tables[0].Rows[0]["DamageSubsidy"]),ParameterDirection.Input);
-                                    parmsInPayroll[4] = new OracleParameter(":RepairSubsidy", OracleDbType.Decimal, Convert.ToDecimal(payroll.Tables[0].Rows[0]["RepairSubsidy"]),ParameterDirection.Input);
-                                    parmsInPayroll[5] = new OracleParameter(":QualityEXA", OracleDbType.Decimal, Convert.ToDecimal(payroll.Tables[0].Rows[0]["QualityEXA"]), ParameterDirection.Input);
-                                    parmsInPayroll[6] = new OracleParameter(":AdminEXA", OracleDbType.Decimal, Convert.ToDecimal(payroll.Tables[0].Rows[0]["AdminEXA"]), ParameterDirection.Input);
+                                    parmsInPayroll[2] = new OracleParameter(":Piecework", OracleDbType.Decimal, sumPiecework, ParameterDirection.Input);
+                                    parmsInPayroll[3] = new OracleParameter(":DamageSubsidy", OracleDbType.Decimal, sumDamageSubsidy,ParameterDirection.Input);
+                                    parmsInPayroll[4] = new OracleParameter(":RepairSubsidy", OracleDbType.Decimal, sumRepainSubsidy,ParameterDirection.Input);
+                                    parmsInPayroll[5] = new OracleParameter(":QualityEXA", OracleDbType.Decimal, sumQualityASS / Convert.ToDecimal(len), ParameterDirection.Input);
+                                    parmsInPayroll[6] = new OracleParameter(":AdminEXA", OracleDbType.Decimal, sumQualityEXA, ParameterDirection.Input);
                                     parmsInPayroll[7] = new OracleParameter(":ADAmount", OracleDbType.Decimal, 0, ParameterDirection.Input);
                                     parmsInPayroll[8] = new OracleParameter(":TotalAmount", OracleDbType.Decimal, totalAaccount, ParameterDirection.Input);
                                     result += transaction.ExecuteNonQuery(sqlpayroll, parmsInPayroll);
@@ -1044,7 +1046,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                 string sqlusr = "select 1 from tp_mst_userstaff where userid=:userid";
                                 OracleParameter[] parmsusr = new OracleParameter[1];
                                 parmsusr[0] = new OracleParameter(":userid", dsf.Tables[0].Rows[i]["UserID"]);
-                                int len = 1;
+                                len = 1;
                                 ds1 = transaction.GetSqlResultToDs(sqlusr, parmsusr);
                                 if (ds1 != null && ds1.Tables[0].Rows.Count > 0)
                                 {
@@ -1095,7 +1097,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                         // list, but a short barcode contained in a longer
                                                         // one is also treated as present.
                                                         if (!barcode1.Contains(var["barcode"].ToString()))
-                                                            barcode1 = barcode1 + var["barcode"].ToString() + ",";
+                                                            barcode1 = barcode1 + "'" + var["barcode"].ToString() + "',";
                                                     }
                                                     // countBarcode counts rows, not distinct barcodes,
                                                     // so a barcode seen at two procedures counts twice.
@@ -1530,9 +1532,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                             int countSpecial = 0;
                                             if (!string.IsNullOrEmpty(barcode1))
                                             {
-                                                // barcode1 goes into the filter unquoted, so the
-                                                // barcodes must be numeric for the expression to
-                                                // parse.
+                                                // barcode1 holds the barcodes quoted, as the filter
+                                                // compares them as text.
                                                 DataRow[] drSpecial = dsk.Tables[0].Select("SpecialRepairFlag=1 and GoodsLevelTypeID=4 and WagesTypeID=" + dt1.Rows[m]["WagesTypeID"] + " and barcode in(" + barcode1.Trim(',') + ")");
                                                 if (drSpecial.Length != 0)
                                                 {
@@ -1686,6 +1687,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                 {
                                     string procedureIn = "";
                                     procedureIn = procedure1.Trim(',');
+                                    if (procedureIn == "") procedureIn = "0";
                                     // Qualified-goods path: starts from the employee's rows at any
                                     // of the rule's procedures.
                                     DataRow[] drIn = dse.Tables[0].Select("ProcedureID in (" + procedureIn + " ) and UserID=" + dsf.Tables[0].Rows[i]["UserID"].ToString());
@@ -1714,10 +1716,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                     drNew["BarCode"] = drb["BarCode"];
                                                     drNew["WagesTypeID"] = drb["WagesTypeID"];
                                                     drNew["ProductionDataID"] = drb["ProductionDataID"];
-                                                    // Here the GoodsFlag depends on today's date against
-                                                    // the start plus :month. Older goods get 1 and newer
-                                                    // goods get 3, compared with the current clock.
-                                                    if (Convert.ToDateTime(drb["StartingDate"]).AddMonths(month) > DateTime.Now)
+                                                    // Keeps the GoodsFlag the query gave the row.
+                                                    if (drb["GoodsFlag"].ToString() == "3")
                                                     {
                                                         drNew["GoodsFlag"] = 3;
                                                     }
@@ -1761,7 +1761,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                         foreach (DataRow var in drPiece)
                                                         {
                                                             if (!barcode1.Contains(var["barcode"].ToString()))
-                                                                barcode1 = barcode1 + var["barcode"].ToString() + ",";
+                                                                barcode1 = barcode1 + "'" + var["barcode"].ToString() + "',";
                                                         }
                                                         countPiece = countPiece + drPiece.Length;
                                                         // Stops at the first procedure with rows, so only
@@ -1864,9 +1864,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 }
                                                 if (dsf.Tables[0].Rows[i]["ExProbationEndDate"].ToString() == "")
                                                 {
-                                                    // Here the tier lookup takes QualityRate at or above
-                                                    // the pass rate, with the highest first.
-                                                    dr13 = dsj.Tables[0].Select("WagesTypeID=" + dt1.Rows[m]["WagesTypeID"] + " and QualityRate>=" + YyProportion, "QualityRate desc");
+                                                    // Takes the highest tier at or below the pass rate.
+                                                    dr13 = dsj.Tables[0].Select("WagesTypeID=" + dt1.Rows[m]["WagesTypeID"] + " and QualityRate<=" + YyProportion, "QualityRate desc");
                                                     if (dr13.Length != 0)
                                                     {
                                                         QualityWages1 = Convert.ToDecimal(dr13[0]["QualityWages"]);
@@ -1881,7 +1880,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 {
                                                     if (Convert.ToDateTime(dsf.Tables[0].Rows[i]["ExProbationEndDate"]) < DateTime.Now)
                                                     {
-                                                        dr13 = dsj.Tables[0].Select("WagesTypeID=" + dt1.Rows[m]["WagesTypeID"] + " and QualityRate>=" + YyProportion);
+                                                        dr13 = dsj.Tables[0].Select("WagesTypeID=" + dt1.Rows[m]["WagesTypeID"] + " and QualityRate<=" + YyProportion);
                                                         if (dr13.Length != 0)
                                                         {
                                                             QualityWages1 = Convert.ToDecimal(dr13[0]["QualityWages"]);
@@ -2277,7 +2276,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
 
                                 // Quality deductions per defect-fine rule of the plan, totalled
                                 // into sumQualityASS.
-                                decimal? sumQualityASS = 0;
+                                sumQualityASS = 0;
                                 decimal qualityAmount = 0;
                                 for (int a = 0; a < dsl.Tables[0].Rows.Count; a++)
                                 {
@@ -2313,6 +2312,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                         procedureStr = procedureStr.Trim(',');
                                         procedureFlagStr = procedureFlagStr.Trim(',');
                                     }
+                                    if (procedureStr == "") procedureStr = "0";
+                                    if (procedureFlagStr == "") procedureFlagStr = "0";
 
                                     // DefectFine is placed into the filter as a number.
                                     DataRow[] drDefect = dsr.Tables[0].Select("DefectUserID=" + dsf.Tables[0].Rows[i]["userID"] + " and DefectFine=" + dsl.Tables[0].Rows[a]["DefectFine"]);
@@ -2324,16 +2325,14 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                         string barcode = "";
                                         foreach (DataRow var in drDefect)
                                         {
-                                            // An empty procedure list leaves "in()", which the
-                                            // DataTable expression parser rejects.
-                                            dr6 = dse.Tables[0].Select("barcode =" + var["barcode"] + @"  and ( ProcedureID in(" + procedureFlagStr + "))");//损耗工序
-                                            dr7 = dse.Tables[0].Select("barcode =" + var["barcode"] + @"  and ( ProcedureID in(" + procedureStr + ")) and userID=" + dsf.Tables[0].Rows[i]["userID"]);//当前质检工序
+                                            dr6 = dse.Tables[0].Select("barcode ='" + var["barcode"] + @"'  and ( ProcedureID in(" + procedureFlagStr + "))");//损耗工序
+                                            dr7 = dse.Tables[0].Select("barcode ='" + var["barcode"] + @"'  and ( ProcedureID in(" + procedureStr + ")) and userID=" + dsf.Tables[0].Rows[i]["userID"]);//当前质检工序
                                             // Defects are excluded when the barcode passed both a
                                             // loss procedure and this employee's own piecework
                                             // procedure. Only the rest remain.
                                             if (dr6.Length == 0 || dr7.Length == 0)
                                             {
-                                                barcode = barcode + var["barcode"].ToString() + ",";
+                                                barcode = barcode + "'" + var["barcode"].ToString() + "',";
                                             }
                                         }
                                         //工序无责任自己返修
@@ -2400,10 +2399,9 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                             decimal rate1 = 0;
                                             if (dsDefect != null && dsDefect.Tables[0].Rows.Count > 0)
                                             {
-                                                // qualityAmount keeps the last matched reward. Only
-                                                // the final wage type's value reaches sumQualityASS
-                                                // for this rule.
-                                                qualityAmount = Convert.ToDecimal(dsDefect.Tables[0].Rows[0]["QualityReward"]);
+                                                // qualityAmount adds up the rule's rewards of every
+                                                // wage type for sumQualityASS.
+                                                qualityAmount += Convert.ToDecimal(dsDefect.Tables[0].Rows[0]["QualityReward"]);
                                                 DefectFineAmount = Convert.ToDecimal(dsDefect.Tables[0].Rows[0]["QualityReward"]);
                                                 rate1 = Convert.ToDecimal(dsDefect.Tables[0].Rows[0]["QualityRate"]);
                                             }
@@ -2458,7 +2456,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 parms29[5] = new OracleParameter(":DefectNum", dr9.Length);
                                                 parms29[6] = new OracleParameter(":QualityBaseNum", qualityBaseCount);
                                                 parms29[7] = new OracleParameter(":QualityRate", rate);
-                                                parms29[8] = new OracleParameter(":Amount", qualityAmount);
+                                                parms29[8] = new OracleParameter(":Amount", DefectFineAmount);
                                                 parms29[9] = new OracleParameter(":QualityASSTacticsID", QualityASSTacticsID);
                                                 result += transaction.ExecuteNonQuery(sqlDefect, parms29);
                                             }
@@ -2495,6 +2493,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                             procedureStr1 = procedureStr1.Trim(',');
                                             procedureFlagStr1 = procedureFlagStr1.Trim(',');
                                         }
+                                        if (procedureStr1 == "") procedureStr1 = "0";
+                                        if (procedureFlagStr1 == "") procedureFlagStr1 = "0";
                                         DataRow[] drUserDefect = dsr.Tables[0].Select("DefectUserID=" + dsf.Tables[0].Rows[i]["userID"]);
                                         DataSet dsUserDefect = new DataSet();
                                         if (drUserDefect.Length != 0)
@@ -2503,11 +2503,11 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                             string barcode = "";
                                             foreach (DataRow var in drUserDefect)
                                             {
-                                                dr6 = dse.Tables[0].Select("barcode =" + var["barcode"] + @"  and ( ProcedureID in(" + procedureFlagStr1 + "))");//损耗工序
-                                                dr7 = dse.Tables[0].Select("barcode =" + var["barcode"] + @"  and ( ProcedureID in(" + procedureStr1 + ")) and userID=" + dsf.Tables[0].Rows[i]["userID"]);//当前质检工序
+                                                dr6 = dse.Tables[0].Select("barcode ='" + var["barcode"] + @"'  and ( ProcedureID in(" + procedureFlagStr1 + "))");//损耗工序
+                                                dr7 = dse.Tables[0].Select("barcode ='" + var["barcode"] + @"'  and ( ProcedureID in(" + procedureStr1 + ")) and userID=" + dsf.Tables[0].Rows[i]["userID"]);//当前质检工序
                                                 if (dr6.Length == 0 || dr7.Length == 0)
                                                 {
-                                                    barcode = barcode + var["barcode"].ToString() + ",";
+                                                    barcode = barcode + "'" + var["barcode"].ToString() + "',";
                                                 }
                                             }
                                             //工序无责任自己返修
@@ -2543,9 +2543,10 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 parmsReward[2] = new OracleParameter(":QualityASSTacticsID", dsl.Tables[0].Rows[a]["QualityASSTacticsID"]);
                                                 DataSet dsDefect = transaction.GetSqlResultToDs(sqlDefect, parmsReward);
                                                 decimal rate1 = 0;
+                                                DefectFineAmount = 0;
                                                 if (dsDefect != null && dsDefect.Tables[0].Rows.Count > 0)
                                                 {
-                                                    qualityAmount = Convert.ToDecimal(dsDefect.Tables[0].Rows[0]["QualityReward"]);
+                                                    qualityAmount += Convert.ToDecimal(dsDefect.Tables[0].Rows[0]["QualityReward"]);
                                                     DefectFineAmount = Convert.ToDecimal(dsDefect.Tables[0].Rows[0]["QualityReward"]);
                                                     rate1 = Convert.ToDecimal(dsDefect.Tables[0].Rows[0]["QualityRate"]);
                                                 }
@@ -2596,7 +2597,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                     parms29[5] = new OracleParameter(":DefectNum", dr9.Length);
                                                     parms29[6] = new OracleParameter(":QualityBaseNum", qualityBaseCount);
                                                     parms29[7] = new OracleParameter(":QualityRate", rate);
-                                                    parms29[8] = new OracleParameter(":Amount", qualityAmount);
+                                                    parms29[8] = new OracleParameter(":Amount", DefectFineAmount);
                                                     parms29[9] = new OracleParameter(":QualityASSTacticsID", QualityASSTacticsID);
                                                     result += transaction.ExecuteNonQuery(sqlDefect, parms29);
                                                 }
@@ -2609,7 +2610,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
 
                                 //行政调减
                                 decimal? sumQualityEXAInfo = 0;
-                                string sqlqualInfo = "select Amount from TP_PAD_AdminEXA where StaffID=:StaffID and AuditStatus=1 and AuditlDate >=:dateStartTime and AuditlDate<=:dateEndTime";
+                                string sqlqualInfo = "select Amount from TP_PAD_AdminEXA where SettlementFlag=0 and StaffID=:StaffID and AuditStatus=1 and AuditlDate >=:dateStartTime and AuditlDate<=:dateEndTime";
                                 OracleParameter[] parms210 = new OracleParameter[3];
                                 parms210[0] = new OracleParameter(":StaffID", dsf.Tables[0].Rows[i]["StaffID"]);
                                 parms210[1] = new OracleParameter(":dateStartTime", dateStartTime);
@@ -2703,16 +2704,15 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                         where YYYYMM=:YYYYMM and StaffID=:StaffID 
                                            
                                        ";
-                                    // On update, the quality total is added unsplit, unlike on
-                                    // insert.
-                                    decimal? totalAaccount = sumPiecework + sumDamageSubsidy + sumRepainSubsidy + sumQualityASS + sumQualityEXAInfo;
+                                    // On update, the quality total is split over len as on insert.
+                                    decimal? totalAaccount = sumPiecework + sumDamageSubsidy + sumRepainSubsidy + sumQualityASS / Convert.ToDecimal(len) + sumQualityEXAInfo;
                                     OracleParameter[] parmsInsert1 = new OracleParameter[9];
                                     parmsInsert1[0] = new OracleParameter(":YYYYMM", OracleDbType.Varchar2, Year.ToString()+(Month.ToString().Length<2?"0"+Month.ToString():Month.ToString()), ParameterDirection.Input);
                                     parmsInsert1[1] = new OracleParameter(":StaffID", OracleDbType.Int32, dsf.Tables[0].Rows[i]["StaffID"],ParameterDirection.Input);
                                     parmsInsert1[2] = new OracleParameter(":Piecework", OracleDbType.Decimal, sumPiecework,ParameterDirection.Input);
                                     parmsInsert1[3] = new OracleParameter(":DamageSubsidy", OracleDbType.Decimal, sumDamageSubsidy,ParameterDirection.Input);
                                     parmsInsert1[4] = new OracleParameter(":RepairSubsidy", OracleDbType.Decimal, sumRepainSubsidy,ParameterDirection.Input);
-                                    parmsInsert1[5] = new OracleParameter(":QualityEXA", OracleDbType.Decimal, sumQualityASS, ParameterDirection.Input);
+                                    parmsInsert1[5] = new OracleParameter(":QualityEXA", OracleDbType.Decimal, sumQualityASS / Convert.ToDecimal(len), ParameterDirection.Input);
                                     parmsInsert1[6] = new OracleParameter(":AdminEXA", OracleDbType.Decimal, sumQualityEXAInfo, ParameterDirection.Input);
                                     parmsInsert1[7] = new OracleParameter(":ADAmount", OracleDbType.Decimal, 0, ParameterDirection.Input);
                                     parmsInsert1[8] = new OracleParameter(":TotalAmount", OracleDbType.Decimal, totalAaccount, ParameterDirection.Input);
