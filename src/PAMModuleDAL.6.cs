@@ -587,12 +587,9 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                             dsProductionDataList.Tables[0].Columns.Add("GoodsFlag");
                             for (int g = 0; g < dsProductionDataList.Tables[0].Rows.Count; g++)
                             {
-                                // Convert.ToDateTime throws on an empty StartingDate,
-                                // so every goods row here must have one. The scrap
-                                // list below treats an empty StartingDate as new
-                                // goods.
-                                var startingDate = Convert.ToDateTime(dsProductionDataList.Tables[0].Rows[g]["StartingDate"]);
-                                if (startingDate.AddMonths(intAssessmentTime) > DateTime.Now)
+                                // As in the scrap list below, goods with no
+                                // StartingDate count as new goods.
+                                if (dsProductionDataList.Tables[0].Rows[g]["StartingDate"].ToString() == "" || Convert.ToDateTime(dsProductionDataList.Tables[0].Rows[g]["StartingDate"]).AddMonths(intAssessmentTime) > DateTime.Now)
                                 {
                                     dsProductionDataList.Tables[0].Rows[g]["GoodsFlag"] = 3;
                                 }
@@ -1028,16 +1025,16 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                             // twice.
                                             string strSql = @"select distinct TMP_PAM_ScrapProduct.barcode,TMP_PAM_ResponProcedure.UserID from TMP_PAM_ScrapProduct left join TMP_PAM_ResponProcedure
                                                         on TMP_PAM_ScrapProduct.ScrapProductID=TMP_PAM_ResponProcedure.ScrapProductID ";
-                                            // The subquery is not limited to this wages type.
-                                            // Every pass for every wages type of the user finds
-                                            // the same barcodes and counts them again.
+                                            // Only scrap of this wages type's goods is counted.
                                             strSql += " where TMP_PAM_ScrapProduct.barcode in (select barcode from TMP_PAM_ProductionData " +
                                                  " where UserID=:UserID and ProcedureID in (select TP_PAT_PieceProcedure.ProcedureID from TP_PAT_Piecework left join TP_PAT_PieceProcedure " +
                                                  " on  TP_PAT_Piecework.PieceTacticsID=TP_PAT_PieceProcedure.PieceTacticsID and TP_PAT_PieceProcedure.ProcedureFlag=1 where TP_PAT_Piecework.PayPlanID=:PayPlanID)) ";
                                             strSql += " and TMP_PAM_ResponProcedure.UserID<>:UserID";
+                                            strSql += " and TMP_PAM_ScrapProduct.GoodsID in (select GoodsID from TP_PAM_GoodsWagesType where WagesTypeID=:WagesTypeID)";
                                             parms = new IDataParameter[] {
                                                 new OracleParameter(":UserID",dsUserList.Tables[0].Rows[q]["UserID"].ToString()),
-                                                new OracleParameter(":PayPlanID",dsPlan.Tables[0].Rows[p]["PayPlanID"])
+                                                new OracleParameter(":PayPlanID",dsPlan.Tables[0].Rows[p]["PayPlanID"]),
+                                                new OracleParameter(":WagesTypeID",dtWagesType.Rows[s]["WagesTypeID"])
                                             };
                                             DataSet ds2 = dbTrans.GetSqlResultToDs(strSql, parms);
                                             if (ds2.Tables[0].Rows.Count > 0)
@@ -1352,9 +1349,9 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                 {
                                     s1 += dsPieceProcedure1.Tables[0].Rows[j]["ProcedureID"].ToString() + ",";
                                 }
-                                // An empty procedure list leaves s1 empty, which makes
-                                // "ProcedureID in ( )" an invalid filter.
+                                // An empty procedure list becomes "0", so the filter still parses.
                                 s1 = s1.Trim(',');
+                                if (s1 == "") s1 = "0";
                                 //已产（未核算）
                                 rwUserGoods = dsProductionDataList.Tables[0].Select("ProcedureID in (" + s1 + " ) and UserID=" + dsUserList.Tables[0].Rows[q]["UserID"].ToString());
                                 DataTable dtHaveProduced = new DataTable();
@@ -1389,11 +1386,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 rw3["BarCode"] = rw2["BarCode"];
                                                 rw3["WagesTypeID"] = rw2["WagesTypeID"];
                                                 rw3["ProductionDataID"] = rw2["ProductionDataID"];
-                                                // The GoodsFlag here is derived row by row from
-                                                // StartingDate, using the same month threshold as
-                                                // above.
-                                                var startingDate = Convert.ToDateTime(rw2["StartingDate"]);
-                                                if (startingDate.AddMonths(intAssessmentTime) > DateTime.Now)
+                                                // Keeps the GoodsFlag given to the row above.
+                                                if (rw2["GoodsFlag"].ToString() == "3")
                                                 {
                                                     rw3["GoodsFlag"] = 3;
                                                 }
@@ -1749,9 +1743,11 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 " where UserID=:UserID and ProcedureID in (select TP_PAT_PieceProcedure.ProcedureID from TP_PAT_Piecework left join TP_PAT_PieceProcedure " +
                                                 " on  TP_PAT_Piecework.PieceTacticsID=TP_PAT_PieceProcedure.PieceTacticsID and TP_PAT_PieceProcedure.ProcedureFlag=1 where TP_PAT_Piecework.PayPlanID=:PayPlanID)) ";
                                             strSql += " and TMP_PAM_ResponProcedure.UserID<>:UserID";
+                                            strSql += " and TMP_PAM_ScrapProduct.GoodsID in (select GoodsID from TP_PAM_GoodsWagesType where WagesTypeID=:WagesTypeID)";
                                             parms = new IDataParameter[] {
                                                     new OracleParameter(":UserID",dsUserList.Tables[0].Rows[q]["UserID"].ToString()),
-                                                      new OracleParameter(":PayPlanID",dsPlan.Tables[0].Rows[p]["PayPlanID"])
+                                                      new OracleParameter(":PayPlanID",dsPlan.Tables[0].Rows[p]["PayPlanID"]),
+                                                    new OracleParameter(":WagesTypeID",dtWagesType.Rows[s]["WagesTypeID"])
                                             };
                                             DataSet ds2 = dbTrans.GetSqlResultToDs(strSql, parms);
                                             if (ds2.Tables[0].Rows.Count > 0)
@@ -2039,9 +2035,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
 
                             //品检质量分
                             decimal dQualityAssessmentTotal = 0;
-                            // iDefectFineTotal is reset for each assessment level and ends up
-                            // holding the reward found for the last wages type. Only that last
-                            // value is added to the staff member's quality total.
+                            // iDefectFineTotal is reset for each assessment level and adds up the
+                            // rewards found for its wages types into the quality total.
                             decimal iDefectFineTotal = 0;
                             for (int k = 0; k < dsQualityASS.Tables[0].Rows.Count; k++)
                             {
@@ -2104,7 +2099,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                     decimal dQualityRate = 0;
                                     if (ds2 != null && ds2.Tables[0].Rows.Count > 0)
                                     {
-                                        iDefectFineTotal = Convert.ToDecimal(ds2.Tables[0].Rows[0]["QualityReward"]);
+                                        iDefectFineTotal += Convert.ToDecimal(ds2.Tables[0].Rows[0]["QualityReward"]);
                                         dDefectFineL = Convert.ToDecimal(ds2.Tables[0].Rows[0]["QualityReward"]);
                                         dQualityRate = Convert.ToDecimal(ds2.Tables[0].Rows[0]["QualityRate"]);
                                     }
@@ -2154,7 +2149,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 new OracleParameter(":DefectNum",rwError.Length),
                                                 new OracleParameter(":QualityBaseNum",iBase),
                                                  new OracleParameter(":QualityRate",dQualityRate),
-                                                new OracleParameter(":Amount",iDefectFineTotal),
+                                                new OracleParameter(":Amount",dDefectFineL),
                                                 new OracleParameter(":QualityASSTacticsID",intTacticsID)
                                             };
                                     iResult += dbTrans.ExecuteNonQuery(sqlPiecework, parms);
@@ -2180,6 +2175,9 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                 {
                                     dSubsidy += Convert.ToDecimal(dsADmount.Tables[0].Rows[n]["Amount"]);
                                 }
+                                // Marks them settled, so a later plan or period does not pay them again.
+                                sqlPiecework = @"update TP_PAD_AdminEXA set SettlementFlag=1 where SettlementFlag=0 and StaffID=:StaffID and AuditStatus=1 and AuditlDate >=:dateStartTime and AuditlDate<=:dateEndTime";
+                                iResult += dbTrans.ExecuteNonQuery(sqlPiecework, parms);
                             }
 
                             //员工薪资计算

@@ -59,7 +59,6 @@ namespace PAMModuleService.Tests
         public void GradedTacticCountsEachPieceUnderItsOwnGoodsFlag()
         {
             Exec(@"update TP_PAT_Piecework set PieceType = 1;
-                   insert into TP_MST_Goods values (23, 'G-300', 'New basin', current_date);
                    insert into TP_PAM_GoodsWagesType values (23, 1);");
             Produce("2026-03-10", 31, 71, (1, "1001", 1), (2, "1002", 1));
             Produce("2026-03-11", 33, 71, (3, "1001", 1));
@@ -69,6 +68,50 @@ namespace PAMModuleService.Tests
 
             Assert.Equal(2L, Scalar("select sum(PieceworkNum) from TP_PAR_Piecework where StaffID = 51"));
             Assert.Equal(30m, Scalar("select Piecework from TP_PAR_Payroll where StaffID = 51"));
+        }
+
+        /// <summary>Goods 22 of wage type 2 (standard wage 20); Ann makes 1001 of goods 21 and 1002
+        /// of goods 22.</summary>
+        private static void ProduceTwoWagesTypes()
+        {
+            Exec(@"insert into TP_MST_Goods values (22, 'G-200', 'Tank', '2020-01-01');
+                   insert into TP_PAM_WagesType (WagesTypeID, WagesTypeName, AccountID, ValueFlag) values (2, 'Tank', 1, 1);
+                   insert into TP_PAM_GoodsWagesType values (22, 2);
+                   insert into TP_PAT_Wages (PieceTacticsID, WagesTypeID, StandardWages, DamageSubsidyRate, DamageSubsidy, RSuperiorCoefficient,
+                     RQualifiedCoefficient, RepairSubsidyRate, RepairSubsidy) values (81, 2, 20, 0.5, 0, 1, 1, 0.1, 0);");
+            Produce("2026-03-10", 31, 71, (1, "1001", 1), (2, "1002", 1));
+            Exec("update TP_PM_ProductionData set GoodsID = 22 where ProductionDataID = 2");
+        }
+
+        [Fact]
+        public void DamageSubsidyPaysAPieceUnderItsOwnWagesTypeOnly()
+        {
+            ProduceTwoWagesTypes();
+            Exec(@"
+                   insert into TP_PM_ScrapProduct (ScrapProductID, BarCode, GoodsID, GroutingDate, AuditStatus, AccountID, ValueFlag, CreateTime)
+                     values (1, '1001', 21, '2026-03-10', 1, 1, 1, '2026-03-12');
+                   insert into TP_PM_ResponProcedure (ResponProcedureID, ScrapProductID, BarCode, UserID, AccountID, ValueFlag, CreateTime)
+                     values (1, 1, '1001', 72, 1, 1, '2026-03-12')");
+            PAMModuleDAL.SavePayPiecework2(3, 2026, Start, End, User);
+
+            Assert.Equal(5m, Scalar("select DamageSubsidy from TP_PAR_Payroll where StaffID = 51"));
+        }
+
+        [Fact]
+        public void QualityRulePaysTheRewardOfEachWagesType()
+        {
+            ProduceTwoWagesTypes();
+            Produce("2026-03-11", 33, 73, (3, "1001", 1), (4, "1002", 1));
+            Exec(@"update TP_PM_ProductionData set GoodsID = 22 where BarCode = '1002';
+                   insert into TP_PAT_QualityASS (QualityASSTacticsID, QualityTacticsName, PayPlanID, DefectFine, AccountID) values (91, 'Defects', 1, 41, 1);
+                   insert into TP_PAT_QualityReward values (91, 1, 100, 4), (91, 2, 100, 6);
+                   insert into TP_PM_Defect (ProductionDefectID, ProductionDataID, BarCode, GoodsID, DefectUserID, DefectFine, AccountID, ValueFlag, CreateTime)
+                   values (1, 1, '1001', 21, 71, 41, 1, 1, '2026-03-11 11:00'), (2, 2, '1002', 22, 71, 41, 1, 1, '2026-03-11 11:00')");
+            PAMModuleDAL.SavePayPiecework2(3, 2026, Start, End, User);
+
+            DataTable rewards = Query("select WagesTypeID, Amount from TP_PAR_QualityASS where StaffID = 51 order by WagesTypeID");
+            Assert.Equal(new[] { (1, 4m), (2, 6m) }, rewards.Rows.Cast<DataRow>().Select(r => ((int)r[0], (decimal)r[1])));
+            Assert.Equal(10m, Scalar("select QualityEXA from TP_PAR_Payroll where StaffID = 51"));
         }
 
         [Fact]
@@ -88,6 +131,9 @@ namespace PAMModuleService.Tests
         public void EveryActivePayPlanIsPaidInOneSettlement()
         {
             AddPlanB();
+            Exec(@"insert into TP_PAS_PayPlan values (3, 'Plan C, no tactic yet', 1, 1);
+                   insert into TP_PAS_PayPlanSetting values ('01001', 'New goods months', 3, '3');
+                   insert into TP_PAM_JobsPayPlan values (11, 3);");
             Produce("2026-03-10", 31, 71, (1, "1001", 1));
             Produce("2026-03-12", 32, 74, (2, "3001", 1));
             PAMModuleDAL.SavePayPiecework2(3, 2026, Start, End, User);
@@ -107,7 +153,8 @@ namespace PAMModuleService.Tests
             PAMModuleDAL.SavePayPiecework2(3, 2026, Start, End, User);
 
             DataRow ann = Query("select AdminEXA, ADAmount, TotalAmount from TP_PAR_Payroll where StaffID = 51").Rows[0];
-            Assert.Equal((10m, 0m, 50m), ((decimal)ann[0], (decimal)ann[1], (decimal)ann[2]));
+            Assert.Equal((5m, 0m, 45m), ((decimal)ann[0], (decimal)ann[1], (decimal)ann[2]));
+            Assert.Equal(1, Scalar("select SettlementFlag from TP_PAD_AdminEXA"));
         }
     }
 }
