@@ -49,9 +49,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                     new OracleParameter(":AccountID",sUserInfo.AccountID)
                 };
                 DataSet ds = dbTransaction.GetSqlResultToDs(sql, parameters);
-                // No remaining settlement for the account means the system dates fall back to
-                // 2000-01-01 in the else branch.
-                if (ds != null && ds.Tables[0].Rows.Count > 0)
+                // The month's settled flags are reset whether or not another settlement remains.
                 {
                     // YYYYMM must be six digits, for example "202403", or Substring and Convert
                     // throw and the transaction is rolled back.
@@ -116,6 +114,11 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                     new OracleParameter(":accountid",sUserInfo.AccountID)
                     };
                     count += dbTransaction.ExecuteNonQuery(sql, parameters);
+                }
+                // No remaining settlement for the account means the system dates fall back to
+                // 2000-01-01 in the else branch.
+                if (ds != null && ds.Tables[0].Rows.Count > 0)
+                {
                     //更新计件日期为上次计件时间
                     sql = "update TP_MST_SystemDate set datevalue=:datevalue where systemdatetype=2";
                     parameters = new OracleParameter[] { 

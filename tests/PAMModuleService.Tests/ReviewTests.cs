@@ -113,6 +113,7 @@ namespace PAMModuleService.Tests
                    insert into TP_PAR_Piecework (YYYYMM, StaffID) values ('202603', 91);");
             Assert.True(PAMModuleDAL.ChangePayPiecework("202603", User) > 0);
             Assert.Equal(0L, Scalar("select count(*) from TP_PAR_Payroll where AccountID = 1"));
+            Assert.Equal(0, Scalar("select SettlementFlag from TP_PAD_AdminEXA"));
             Assert.Equal(3L, Scalar("select (select count(*) from TP_PAR_PayrollAccount) + (select count(*) from TP_PAR_Payroll) + (select count(*) from TP_PAR_Piecework)"));
             Assert.Equal(new DateTime(2000, 1, 1), Scalar("select DateValue from TP_MST_SystemDate where SystemDateType = 2"));
             Assert.Equal(new DateTime(2000, 1, 1, 23, 59, 59), Scalar("select DateValue from TP_MST_SystemDate where SystemDateType = 5"));
