@@ -1011,14 +1011,14 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                     // When a row already exists, the first staff member's amounts
                                     // for this plan, computed just before, and this staff member's
                                     // own adjustments are added to it.
-                                    decimal? totalAaccount = sumPiecework + sumDamageSubsidy + sumRepainSubsidy + sumQualityASS / Convert.ToDecimal(len) + sumQualityEXA;
+                                    decimal? totalAaccount = sumPiecework + sumDamageSubsidy + sumRepainSubsidy + sumQualityASS / len + sumQualityEXA;
                                     OracleParameter[] parmsInPayroll = new OracleParameter[9];
                                     parmsInPayroll[0] = new OracleParameter(":YYYYMM", OracleDbType.Varchar2, Year.ToString()+(Month.ToString().Length<2?"0"+Month.ToString():Month.ToString()), ParameterDirection.Input);
                                     parmsInPayroll[1] = new OracleParameter(":StaffID", OracleDbType.Int32, dsf.Tables[0].Rows[i]["StaffID"],ParameterDirection.Input);
                                     parmsInPayroll[2] = new OracleParameter(":Piecework", OracleDbType.Decimal, sumPiecework, ParameterDirection.Input);
                                     parmsInPayroll[3] = new OracleParameter(":DamageSubsidy", OracleDbType.Decimal, sumDamageSubsidy,ParameterDirection.Input);
                                     parmsInPayroll[4] = new OracleParameter(":RepairSubsidy", OracleDbType.Decimal, sumRepainSubsidy,ParameterDirection.Input);
-                                    parmsInPayroll[5] = new OracleParameter(":QualityEXA", OracleDbType.Decimal, sumQualityASS / Convert.ToDecimal(len), ParameterDirection.Input);
+                                    parmsInPayroll[5] = new OracleParameter(":QualityEXA", OracleDbType.Decimal, sumQualityASS / len, ParameterDirection.Input);
                                     parmsInPayroll[6] = new OracleParameter(":AdminEXA", OracleDbType.Decimal, sumQualityEXA, ParameterDirection.Input);
                                     parmsInPayroll[7] = new OracleParameter(":ADAmount", OracleDbType.Decimal, 0, ParameterDirection.Input);
                                     parmsInPayroll[8] = new OracleParameter(":TotalAmount", OracleDbType.Decimal, totalAaccount, ParameterDirection.Input);
@@ -1105,7 +1105,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 }
                                                 // For example, 40 rows at a coefficient of 1.5 give
                                                 // 60 pieces.
-                                                piecework = (decimal)countBarcode * PieceCoefficient;
+                                                piecework = countBarcode * PieceCoefficient;
                                                 //损耗工序计算
                                                 int defectConut = 0;
                                                 decimal? sumDamage = 0;
@@ -1151,7 +1151,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                     }
                                                     // A null DamageCoefficient makes sumDamage null. The
                                                     // null then carries into the pay sum.
-                                                    sumDamage = (decimal)defectConut * DamageCoefficient;
+                                                    sumDamage = defectConut * DamageCoefficient;
                                                 }
                                                 //特返
                                                 dr11 = dse.Tables[0].Select(string.Format("WagesTypeID={0} and GoodsLevelTypeID=7 and GoodsFlag={1} ", dt1.Rows[m]["WagesTypeID"], dt2.Rows[b]["GoodsFlag"]));
@@ -1169,7 +1169,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                     }
                                                     // For example, 3 rows at an UnqualifiedCoefficient
                                                     // of 2 deduct 6 pieces.
-                                                    sumSpecial = (decimal)countBarcode1 * UnqualifiedCoefficient;
+                                                    sumSpecial = countBarcode1 * UnqualifiedCoefficient;
                                                 }
                                                 //返修
                                                 dr12 = dse.Tables[0].Select(string.Format("WagesTypeID={0} and GoodsLevelTypeID=5 and GoodsFlag={1}", dt1.Rows[m]["WagesTypeID"], dt2.Rows[b]["GoodsFlag"]));
@@ -1185,7 +1185,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                             countBarcode2++;
                                                         }
                                                     }
-                                                    sumRepair = (decimal)countBarcode2 * QualifiedCoefficient;
+                                                    sumRepair = countBarcode2 * QualifiedCoefficient;
                                                 }
                                                 string barcode2 = "";
                                                 countBarcode3 = 0;
@@ -1266,7 +1266,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 // Net pieces times the tier wage, floored at 0 and
                                                 // split over len. For example, (60-6-2)*1.2 = 62.4;
                                                 // with len 2, 31.2 is added.
-                                                sumPiecework = sumPiecework + ((piecework - sumDamage - sumSpecial - sumRepair) * QualityWages1 < 0 ? 0 : (piecework - sumDamage - sumSpecial - sumRepair) * QualityWages1 / (decimal)len);
+                                                sumPiecework = sumPiecework + ((piecework - sumDamage - sumSpecial - sumRepair) * QualityWages1 < 0 ? 0 : (piecework - sumDamage - sumSpecial - sumRepair) * QualityWages1 / len);
                                                 // The unsplit amount is stored on the piecework row,
                                                 // while the split share goes to the payroll.
                                                 sumPiecework1 = sumPiecework1 + ((piecework - sumDamage - sumSpecial - sumRepair) * QualityWages1 < 0 ? 0 : (piecework - sumDamage - sumSpecial - sumRepair) * QualityWages1);
@@ -1394,7 +1394,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                             // Damage subsidy is worked out once per wage type,
                                             // from the employee's output that has no responsible
                                             // procedure.
-                                            DataRow[] drWagesType = dse.Tables[0].Select(string.Concat("UserID=", dsf.Tables[0].Rows[i]["UserID"].ToString() + " and WagesTypeID=" + dt1.Rows[m]["WagesTypeID"]));
+                                            DataRow[] drWagesType = dse.Tables[0].Select("UserID=" + dsf.Tables[0].Rows[i]["UserID"].ToString() + " and WagesTypeID=" + dt1.Rows[m]["WagesTypeID"]);
                                             if (drWagesType.Length != 0)
                                             {
                                                 string procedureStr = "";
@@ -1450,13 +1450,13 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                         sumQualityWages = Convert.ToDecimal(dr163[0]["DamageSubsidyRate"]);
                                                         // Per-piece subsidy; for example, a standard wage of
                                                         // 20 at a rate of 0.5 gives 10.
-                                                        sumQualityRate = Convert.ToDecimal(sumStandardWages) * sumQualityWages;
+                                                        sumQualityRate = sumStandardWages * sumQualityWages;
                                                     }
                                                     // For example, 4 barcodes times 20 times 0.5 gives
                                                     // 40; divided by len, that is added to the
                                                     // employee's damage subsidy.
-                                                    sumDamageAmount = Convert.ToDecimal((decimal)damageCount * sumStandardWages * sumQualityWages);
-                                                    sumDamageSubsidy = sumDamageSubsidy + sumDamageAmount / (decimal)len;
+                                                    sumDamageAmount = damageCount * sumStandardWages * sumQualityWages;
+                                                    sumDamageSubsidy = sumDamageSubsidy + sumDamageAmount / len;
                                                 }
                                             }
 
@@ -1596,8 +1596,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 // (special count × superior coefficient + repair
                                                 // count × qualified coefficient) × standard wage ×
                                                 // rate. For example, (2×1 + 3×0.5)×20×0.1 = 7.
-                                                sumRepair1 = (((decimal)countSpecial * RSuperiorCoefficient + (decimal)countRepair * RQualifiedCoefficient) * StandardWages1) * RepairSubsidyRate;
-                                                sumRepainSubsidy = sumRepainSubsidy + sumRepair1 / (decimal)len;
+                                                sumRepair1 = ((countSpecial * RSuperiorCoefficient + countRepair * RQualifiedCoefficient) * StandardWages1) * RepairSubsidyRate;
+                                                sumRepainSubsidy = sumRepainSubsidy + sumRepair1 / len;
                                                 sumRepairAmount = sumRepair1;
                                             }
 
@@ -1770,7 +1770,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                         break;
                                                     }
                                                 }
-                                                piecework = (decimal)countPiece * PieceCoefficient;
+                                                piecework = countPiece * PieceCoefficient;
                                                 //损耗工序计算
                                                 int defectConut = 0;
                                                 decimal? sumDamage = 0;
@@ -1796,7 +1796,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                             }
                                                         }
                                                     }
-                                                    sumDamage = (decimal)defectConut * DamageCoefficient;
+                                                    sumDamage = defectConut * DamageCoefficient;
                                                 }
                                                 //特返
                                                 dr11 = dse.Tables[0].Select(string.Format("WagesTypeID={0} and GoodsLevelTypeID=7 and GoodsFlag={1} ", dt1.Rows[m]["WagesTypeID"], dt2.Rows[b]["GoodsFlag"]));
@@ -1812,7 +1812,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                             countSpecialDefect++;
                                                         }
                                                     }
-                                                    sumSpecial = (decimal)countSpecialDefect * UnqualifiedCoefficient;
+                                                    sumSpecial = countSpecialDefect * UnqualifiedCoefficient;
                                                 }
                                                 //返修
                                                 dr12 = dse.Tables[0].Select(string.Format("WagesTypeID={0} and GoodsLevelTypeID=5 and GoodsFlag={1}", dt1.Rows[m]["WagesTypeID"], dt2.Rows[b]["GoodsFlag"]));
@@ -1828,7 +1828,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                             countRepairDefect++;
                                                         }
                                                     }
-                                                    sumRepair = (decimal)countRepairDefect * QualifiedCoefficient;
+                                                    sumRepair = countRepairDefect * QualifiedCoefficient;
                                                 }
                                                 string barcode2 = "";
                                                 countBase = 0;
@@ -1892,7 +1892,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                         }
                                                     }
                                                 }
-                                                sumPiecework = sumPiecework + ((piecework - sumDamage - sumSpecial - sumRepair) * QualityWages1 < 0 ? 0 : (piecework - sumDamage - sumSpecial - sumRepair) * QualityWages1 / (decimal)len);
+                                                sumPiecework = sumPiecework + ((piecework - sumDamage - sumSpecial - sumRepair) * QualityWages1 < 0 ? 0 : (piecework - sumDamage - sumSpecial - sumRepair) * QualityWages1 / len);
                                                 // Overwritten on each pass rather than added to, so
                                                 // the stored row amount comes from this wage type
                                                 // and flag only.
@@ -2010,7 +2010,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                             sumQualityWages = 0;
                                             sumQualityRate = 0;
                                             sumDamageAmount = 0;
-                                            DataRow[] drWagesType = dse.Tables[0].Select(string.Concat("UserID=", dsf.Tables[0].Rows[i]["UserID"].ToString() + " and WagesTypeID=" + dt1.Rows[m]["WagesTypeID"]));
+                                            DataRow[] drWagesType = dse.Tables[0].Select("UserID=" + dsf.Tables[0].Rows[i]["UserID"].ToString() + " and WagesTypeID=" + dt1.Rows[m]["WagesTypeID"]);
                                             if (drWagesType.Length != 0)
                                             {
                                                 string procedureStr = "";
@@ -2054,10 +2054,10 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                     {
                                                         sumStandardWages = Convert.ToDecimal(dr163[0]["StandardWages"]);
                                                         sumQualityWages = Convert.ToDecimal(dr163[0]["DamageSubsidyRate"]);
-                                                        sumQualityRate = Convert.ToDecimal(sumStandardWages) * sumQualityWages;
+                                                        sumQualityRate = sumStandardWages * sumQualityWages;
                                                     }
-                                                    sumDamageAmount = Convert.ToDecimal((decimal)damageCount * sumStandardWages * sumQualityWages);
-                                                    sumDamageSubsidy = sumDamageSubsidy + sumDamageAmount / (decimal)len;
+                                                    sumDamageAmount = damageCount * sumStandardWages * sumQualityWages;
+                                                    sumDamageSubsidy = sumDamageSubsidy + sumDamageAmount / len;
                                                 }
                                             }
 
@@ -2188,8 +2188,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 // This path reads RepairStandardWages, while the
                                                 // single-piece path reads StandardWages.
                                                 StandardWages1 = Convert.ToDecimal(drRepairWages[0]["RepairStandardWages"]);
-                                                sumRepair1 = (((decimal)countSpecial * RSuperiorCoefficient + (decimal)countRepair * RQualifiedCoefficient) * StandardWages1) * RepairSubsidyRate;
-                                                sumRepainSubsidy = sumRepainSubsidy + sumRepair1 / (decimal)len;
+                                                sumRepair1 = ((countSpecial * RSuperiorCoefficient + countRepair * RQualifiedCoefficient) * StandardWages1) * RepairSubsidyRate;
+                                                sumRepainSubsidy = sumRepainSubsidy + sumRepair1 / len;
                                                 sumRepairAmount = sumRepairAmount + sumRepair1;
                                             }
 
@@ -2380,7 +2380,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                         for (int b = 0; b < GoodsFlag1.Rows.Count; b++)
                                         {
                                             decimal DefectFineAmount = 0;
-                                            dr9 = ds17.Tables[0].Select(string.Concat("DefectFine=", dsl.Tables[0].Rows[a]["DefectFine"] + " and WagesTypeID=" + GoodsFlag1.Rows[b]["WagesTypeID"]));
+                                            dr9 = ds17.Tables[0].Select("DefectFine=" + dsl.Tables[0].Rows[a]["DefectFine"] + " and WagesTypeID=" + GoodsFlag1.Rows[b]["WagesTypeID"]);
                                             decimal rate = 0;
                                             //解决存在循环隐患bug
                                             if (qualityBaseCount != 0)
@@ -2526,7 +2526,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                             DataTable GoodsFlag1 = dsUserDefect.Tables[0].DefaultView.ToTable(true, new string[] { "WagesTypeID" });
                                             for (int b = 0; b < GoodsFlag1.Rows.Count; b++)
                                             {
-                                                dr9 = dsUserDefect.Tables[0].Select(string.Concat("DefectFine=", dsl.Tables[0].Rows[a]["DefectFine"] + " and WagesTypeID=" + GoodsFlag1.Rows[b]["WagesTypeID"]));
+                                                dr9 = dsUserDefect.Tables[0].Select("DefectFine=" + dsl.Tables[0].Rows[a]["DefectFine"] + " and WagesTypeID=" + GoodsFlag1.Rows[b]["WagesTypeID"]);
                                                 decimal rate = 0;
                                                 if (qualityBaseCount != 0)
                                                 {
@@ -2674,7 +2674,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                         )";
                                     // The quality total is split over len like the other parts.
                                     // For example, 100 + 20 + 10 + 30/2 + 5 = 150.
-                                    decimal? totalAmount = sumPiecework + sumDamageSubsidy + sumRepainSubsidy + sumQualityASS / Convert.ToDecimal(len) + sumQualityEXAInfo;
+                                    decimal? totalAmount = sumPiecework + sumDamageSubsidy + sumRepainSubsidy + sumQualityASS / len + sumQualityEXAInfo;
                                     OracleParameter[] parmsInsert3 = new OracleParameter[13];
                                     parmsInsert3[0] = new OracleParameter(":YYYYMM", OracleDbType.Varchar2, Year.ToString()+(Month.ToString().Length<2?"0"+Month.ToString():Month.ToString()), ParameterDirection.Input);
                                     parmsInsert3[1] = new OracleParameter(":StaffID", OracleDbType.Int32, dsf.Tables[0].Rows[i]["StaffID"],ParameterDirection.Input);
@@ -2705,14 +2705,14 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                            
                                        ";
                                     // On update, the quality total is split over len as on insert.
-                                    decimal? totalAaccount = sumPiecework + sumDamageSubsidy + sumRepainSubsidy + sumQualityASS / Convert.ToDecimal(len) + sumQualityEXAInfo;
+                                    decimal? totalAaccount = sumPiecework + sumDamageSubsidy + sumRepainSubsidy + sumQualityASS / len + sumQualityEXAInfo;
                                     OracleParameter[] parmsInsert1 = new OracleParameter[9];
                                     parmsInsert1[0] = new OracleParameter(":YYYYMM", OracleDbType.Varchar2, Year.ToString()+(Month.ToString().Length<2?"0"+Month.ToString():Month.ToString()), ParameterDirection.Input);
                                     parmsInsert1[1] = new OracleParameter(":StaffID", OracleDbType.Int32, dsf.Tables[0].Rows[i]["StaffID"],ParameterDirection.Input);
                                     parmsInsert1[2] = new OracleParameter(":Piecework", OracleDbType.Decimal, sumPiecework,ParameterDirection.Input);
                                     parmsInsert1[3] = new OracleParameter(":DamageSubsidy", OracleDbType.Decimal, sumDamageSubsidy,ParameterDirection.Input);
                                     parmsInsert1[4] = new OracleParameter(":RepairSubsidy", OracleDbType.Decimal, sumRepainSubsidy,ParameterDirection.Input);
-                                    parmsInsert1[5] = new OracleParameter(":QualityEXA", OracleDbType.Decimal, sumQualityASS / Convert.ToDecimal(len), ParameterDirection.Input);
+                                    parmsInsert1[5] = new OracleParameter(":QualityEXA", OracleDbType.Decimal, sumQualityASS / len, ParameterDirection.Input);
                                     parmsInsert1[6] = new OracleParameter(":AdminEXA", OracleDbType.Decimal, sumQualityEXAInfo, ParameterDirection.Input);
                                     parmsInsert1[7] = new OracleParameter(":ADAmount", OracleDbType.Decimal, 0, ParameterDirection.Input);
                                     parmsInsert1[8] = new OracleParameter(":TotalAmount", OracleDbType.Decimal, totalAaccount, ParameterDirection.Input);

@@ -4,7 +4,6 @@ using Oracle.DataAccess.Client;
 
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
-using Brisalin.LANLEVO.PRD.Service.PAMModuleService;
 namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
 {
     public partial class PAMModuleDAL
@@ -204,7 +203,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                     left join TP_PAS_PayPlan on TP_PAS_PayPlan.PayPlanID=TP_PAR_QualityASS.PayPlanID
                                      left join TP_PAM_WagesType on TP_PAM_WagesType.WagesTypeID=TP_PAR_QualityASS.WagesTypeID
                                      left join TP_PAT_QualityASS			 on 		TP_PAR_QualityASS.QualityASSTacticsID=TP_PAT_QualityASS.QualityASSTacticsID						
-                                     where TP_PAR_QualityASS.YYYYMM=:YYYYMM and TP_PAR_QualityASS.staffid=:staffid";;
+                                     where TP_PAR_QualityASS.YYYYMM=:YYYYMM and TP_PAR_QualityASS.staffid=:staffid";
 
 
                 DataSet TP_PAR_QualityASS = dbConn.GetSqlResultToDs(strSql, par);

@@ -1028,7 +1028,7 @@ select a.AdminEXAID,
                 // any number of ids. Only rows still at AuditStatus 0 are changed, so records that
                 // were already audited are skipped and not audited a second time, and so are
                 // records that the caller may not see in GetAdminEXA.
-                string sql = @"update TP_PAD_AdminEXA a set a.AuditStatus = :AuditStatus, a.Auditor=:UpdateUserID,a.AuditlDate=sysdate, a.UpdateUserID=:UpdateUserID  where INSTR(:AdminEXAIDs, ',' || a.AdminEXAID || ',') > 0 and a.AuditStatus=" + 0 + @"
+                string sql = @"update TP_PAD_AdminEXA a set a.AuditStatus = :AuditStatus, a.Auditor=:UpdateUserID,a.AuditlDate=sysdate, a.UpdateUserID=:UpdateUserID  where INSTR(:AdminEXAIDs, ',' || a.AdminEXAID || ',') > 0 and a.AuditStatus=0
    and a.AccountID = :AccountID
    AND (a.CreateUserID = :UpdateUserID OR EXISTS (SELECT UP.PurviewID
           FROM TP_MST_UserPurview UP
@@ -1172,8 +1172,7 @@ values
             }
             // The transaction reference starts as null so the catch and finally blocks can skip
             // cleanup when creating it failed.
-            IDBTransaction iTransaction;
-            iTransaction = null;
+            IDBTransaction iTransaction = null;
             try
             {
                 iTransaction = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);
@@ -1188,7 +1187,7 @@ values
        remarks        = :remarks,
        updateuserid   = :updateuserid
  where adminexaid = :adminexaid
-   and auditstatus    = " + 0 + @"
+   and auditstatus    = 0
    and optimestamp    = :optimestamp
    and valueflag      = '1'
    and accountid      = :accountid
