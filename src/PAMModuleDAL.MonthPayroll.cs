@@ -656,9 +656,9 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                         // join.
                         DataSet dsr = transaction.GetSqlResultToDs(sqlr, null);
 
-                        int UnqualifiedNum = 0;
-                        int QualifiedNum = 0;
-                        int QualityBaseNum = 0;
+                        int PieceworkTacticsID = 0;
+                        int DamageTacticsID = 0;
+                        int RepairTacticsID = 0;
 
                         string sqlt = "select PieceTacticsID from TP_PAT_Piecework where PayPlanID=:PayPlanID";
                         OracleParameter[] parmst = new OracleParameter[1];
@@ -669,9 +669,9 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                             // All three values hold the plan's piecework rule ID. They are written
                             // as the PieceTacticsID column of the piecework, damage and repair
                             // rows respectively.
-                            UnqualifiedNum = Convert.ToInt32(dst.Tables[0].Rows[0]["PieceTacticsID"]);
-                            QualifiedNum = Convert.ToInt32(dst.Tables[0].Rows[0]["PieceTacticsID"]);
-                            QualityBaseNum = Convert.ToInt32(dst.Tables[0].Rows[0]["PieceTacticsID"]);
+                            PieceworkTacticsID = Convert.ToInt32(dst.Tables[0].Rows[0]["PieceTacticsID"]);
+                            DamageTacticsID = Convert.ToInt32(dst.Tables[0].Rows[0]["PieceTacticsID"]);
+                            RepairTacticsID = Convert.ToInt32(dst.Tables[0].Rows[0]["PieceTacticsID"]);
                         }
                         int QualityASSTacticsID = 0;
                         string sqlu = "select QualityASSTacticsID from TP_PAT_QualityASS where PayPlanID=:PayPlanID";
@@ -719,8 +719,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                         DataRow[] dr13 = null;
                         int damageCount = 0;
                         decimal sumStandardWages = 0;
-                        decimal sumQualityWages = 0;
-                        decimal sumQualityRate = 0;
+                        decimal damageSubsidyRate = 0;
+                        decimal damageSubsidyPerPiece = 0;
                         decimal sumDamageAmount = 0;
                         decimal? sumQualityEXA = 0;
                         decimal? sumQualityASS = 0;
@@ -1381,15 +1381,13 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 parms21[16] = new OracleParameter(":QualityRate", YyProportion);
                                                 parms21[17] = new OracleParameter(":QualityWages", QualityWages1);
                                                 parms21[18] = new OracleParameter(":Amount", sumPiecework1);
-                                                // Carries the plan's piecework rule ID through
-                                                // UnqualifiedNum.
-                                                parms21[19] = new OracleParameter(":PieceTacticsID", UnqualifiedNum);
+                                                parms21[19] = new OracleParameter(":PieceTacticsID", PieceworkTacticsID);
                                                 result = transaction.ExecuteNonQuery(sqlpie, parms21);
                                             }
                                             damageCount = 0;
                                             sumStandardWages = 0;
-                                            sumQualityWages = 0;
-                                            sumQualityRate = 0;
+                                            damageSubsidyRate = 0;
+                                            damageSubsidyPerPiece = 0;
                                             sumDamageAmount = 0;
                                             // Damage subsidy is worked out once per wage type,
                                             // from the employee's output that has no responsible
@@ -1443,19 +1441,19 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 if (countBar > 0)
                                                 {
                                                     damageCount = countBar;
-                                                    DataRow[] dr163 = dsi.Tables[0].Select("WagesTypeID=" + dt1.Rows[m]["WagesTypeID"]);
-                                                    if (dr163.Length != 0)
+                                                    DataRow[] drWages = dsi.Tables[0].Select("WagesTypeID=" + dt1.Rows[m]["WagesTypeID"]);
+                                                    if (drWages.Length != 0)
                                                     {
-                                                        sumStandardWages = Convert.ToDecimal(dr163[0]["StandardWages"]);
-                                                        sumQualityWages = Convert.ToDecimal(dr163[0]["DamageSubsidyRate"]);
+                                                        sumStandardWages = Convert.ToDecimal(drWages[0]["StandardWages"]);
+                                                        damageSubsidyRate = Convert.ToDecimal(drWages[0]["DamageSubsidyRate"]);
                                                         // Per-piece subsidy; for example, a standard wage of
                                                         // 20 at a rate of 0.5 gives 10.
-                                                        sumQualityRate = sumStandardWages * sumQualityWages;
+                                                        damageSubsidyPerPiece = sumStandardWages * damageSubsidyRate;
                                                     }
                                                     // For example, 4 barcodes times 20 times 0.5 gives
                                                     // 40; divided by len, that is added to the
                                                     // employee's damage subsidy.
-                                                    sumDamageAmount = damageCount * sumStandardWages * sumQualityWages;
+                                                    sumDamageAmount = damageCount * sumStandardWages * damageSubsidyRate;
                                                     sumDamageSubsidy = sumDamageSubsidy + sumDamageAmount / len;
                                                 }
                                             }
@@ -1522,10 +1520,10 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                             parms25[3] = new OracleParameter(":WagesTypeID", dt1.Rows[m]["WagesTypeID"]);
                                             parms25[4] = new OracleParameter(":DamageNum", damageCount);
                                             parms25[5] = new OracleParameter(":StandardWages", sumStandardWages);
-                                            parms25[6] = new OracleParameter(":DamageSubsidyRate", sumQualityWages);
-                                            parms25[7] = new OracleParameter(":DamageSubsidy", sumQualityRate);
+                                            parms25[6] = new OracleParameter(":DamageSubsidyRate", damageSubsidyRate);
+                                            parms25[7] = new OracleParameter(":DamageSubsidy", damageSubsidyPerPiece);
                                             parms25[8] = new OracleParameter(":Amount", sumDamageAmount);
-                                            parms25[9] = new OracleParameter(":PieceTacticsID", QualifiedNum);
+                                            parms25[9] = new OracleParameter(":PieceTacticsID", DamageTacticsID);
                                             result = transaction.ExecuteNonQuery(sqlzj, parms25);
 
                                             //特返计算
@@ -1676,9 +1674,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                             parms26[9] = new OracleParameter(":RepairSubsidyRate", RepairSubsidyRate);
                                             parms26[10] = new OracleParameter(":RepairSubsidy", RepairSubsidy);
                                             parms26[11] = new OracleParameter(":Amount", sumRepairAmount);
-                                            parms26[12] = new OracleParameter(":PieceTacticsID", QualityBaseNum);
-                                            // PieceTacticsID is taken from QualityBaseNum, which
-                                            // holds the same rule ID.
+                                            parms26[12] = new OracleParameter(":PieceTacticsID", RepairTacticsID);
                                             result = transaction.ExecuteNonQuery(sqlzj, parms26);
                                         }
                                     }
@@ -2002,13 +1998,13 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 parms31[16] = new OracleParameter(":QualityRate", YyProportion);
                                                 parms31[17] = new OracleParameter(":QualityWages", QualityWages1);
                                                 parms31[18] = new OracleParameter(":Amount", sumPiecework1);
-                                                parms31[19] = new OracleParameter(":PieceTacticsID", UnqualifiedNum);
+                                                parms31[19] = new OracleParameter(":PieceTacticsID", PieceworkTacticsID);
                                                 result = transaction.ExecuteNonQuery(sqlpie, parms31);
                                             }
                                             damageCount = 0;
                                             sumStandardWages = 0;
-                                            sumQualityWages = 0;
-                                            sumQualityRate = 0;
+                                            damageSubsidyRate = 0;
+                                            damageSubsidyPerPiece = 0;
                                             sumDamageAmount = 0;
                                             DataRow[] drWagesType = dse.Tables[0].Select("UserID=" + dsf.Tables[0].Rows[i]["UserID"].ToString() + " and WagesTypeID=" + dt1.Rows[m]["WagesTypeID"]);
                                             if (drWagesType.Length != 0)
@@ -2049,14 +2045,14 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 if (countBar1 > 0)
                                                 {
                                                     damageCount = countBar1;
-                                                    DataRow[] dr163 = dsi.Tables[0].Select("WagesTypeID=" + dt1.Rows[m]["WagesTypeID"]);
-                                                    if (dr163.Length != 0)
+                                                    DataRow[] drWages = dsi.Tables[0].Select("WagesTypeID=" + dt1.Rows[m]["WagesTypeID"]);
+                                                    if (drWages.Length != 0)
                                                     {
-                                                        sumStandardWages = Convert.ToDecimal(dr163[0]["StandardWages"]);
-                                                        sumQualityWages = Convert.ToDecimal(dr163[0]["DamageSubsidyRate"]);
-                                                        sumQualityRate = sumStandardWages * sumQualityWages;
+                                                        sumStandardWages = Convert.ToDecimal(drWages[0]["StandardWages"]);
+                                                        damageSubsidyRate = Convert.ToDecimal(drWages[0]["DamageSubsidyRate"]);
+                                                        damageSubsidyPerPiece = sumStandardWages * damageSubsidyRate;
                                                     }
-                                                    sumDamageAmount = damageCount * sumStandardWages * sumQualityWages;
+                                                    sumDamageAmount = damageCount * sumStandardWages * damageSubsidyRate;
                                                     sumDamageSubsidy = sumDamageSubsidy + sumDamageAmount / len;
                                                 }
                                             }
@@ -2121,10 +2117,10 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                             parms33[3] = new OracleParameter(":WagesTypeID", dt1.Rows[m]["WagesTypeID"]);
                                             parms33[4] = new OracleParameter(":DamageNum", damageCount);
                                             parms33[5] = new OracleParameter(":StandardWages", sumStandardWages);
-                                            parms33[6] = new OracleParameter(":DamageSubsidyRate", sumQualityWages);
-                                            parms33[7] = new OracleParameter(":DamageSubsidy", sumQualityRate);
+                                            parms33[6] = new OracleParameter(":DamageSubsidyRate", damageSubsidyRate);
+                                            parms33[7] = new OracleParameter(":DamageSubsidy", damageSubsidyPerPiece);
                                             parms33[8] = new OracleParameter(":Amount", sumDamageAmount);
-                                            parms33[9] = new OracleParameter(":PieceTacticsID", QualifiedNum);
+                                            parms33[9] = new OracleParameter(":PieceTacticsID", DamageTacticsID);
                                             result = transaction.ExecuteNonQuery(sqlzj, parms33);
 
                                             //特返计算
@@ -2268,7 +2264,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                             parms35[9] = new OracleParameter(":RepairSubsidyRate", RepairSubsidyRate);
                                             parms35[10] = new OracleParameter(":RepairSubsidy", RepairSubsidy);
                                             parms35[11] = new OracleParameter(":Amount", sumRepairAmount);
-                                            parms35[12] = new OracleParameter(":PieceTacticsID", QualityBaseNum);
+                                            parms35[12] = new OracleParameter(":PieceTacticsID", RepairTacticsID);
                                             result = transaction.ExecuteNonQuery(sqlzj, parms35);
                                         }
                                     }
@@ -2376,11 +2372,11 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
 
                                     if (ds17 != null && ds17.Tables.Count > 0)
                                     {
-                                        DataTable GoodsFlag1 = ds17.Tables[0].DefaultView.ToTable(true, new string[] { "WagesTypeID" });
-                                        for (int b = 0; b < GoodsFlag1.Rows.Count; b++)
+                                        DataTable dtWagesType = ds17.Tables[0].DefaultView.ToTable(true, new string[] { "WagesTypeID" });
+                                        for (int b = 0; b < dtWagesType.Rows.Count; b++)
                                         {
                                             decimal DefectFineAmount = 0;
-                                            dr9 = ds17.Tables[0].Select("DefectFine=" + dsl.Tables[0].Rows[a]["DefectFine"] + " and WagesTypeID=" + GoodsFlag1.Rows[b]["WagesTypeID"]);
+                                            dr9 = ds17.Tables[0].Select("DefectFine=" + dsl.Tables[0].Rows[a]["DefectFine"] + " and WagesTypeID=" + dtWagesType.Rows[b]["WagesTypeID"]);
                                             decimal rate = 0;
                                             //解决存在循环隐患bug
                                             if (qualityBaseCount != 0)
@@ -2392,7 +2388,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                             // Takes the highest reward tier at or below the rate.
                                             string sqlDefect = "select QualityReward,QualityRate from TP_PAT_QualityReward where WagesTypeID=:WagesTypeID and QualityRate<=:QualityRate and QualityASSTacticsID=:QualityASSTacticsID order by QualityRate desc";
                                             OracleParameter[] parmsReward = new OracleParameter[3];
-                                            parmsReward[0] = new OracleParameter(":WagesTypeID", GoodsFlag1.Rows[b]["WagesTypeID"]);
+                                            parmsReward[0] = new OracleParameter(":WagesTypeID", dtWagesType.Rows[b]["WagesTypeID"]);
                                             parmsReward[1] = new OracleParameter(":QualityRate", rate);
                                             parmsReward[2] = new OracleParameter(":QualityASSTacticsID", dsl.Tables[0].Rows[a]["QualityASSTacticsID"]);
                                             DataSet dsDefect = transaction.GetSqlResultToDs(sqlDefect, parmsReward);
@@ -2412,7 +2408,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                             parms28[0] = new OracleParameter(":YYYYMM", Year.ToString()+(Month.ToString().Length<2?"0"+Month.ToString():Month.ToString()));
                                             parms28[1] = new OracleParameter(":StaffID", dsf.Tables[0].Rows[i]["StaffID"]);
                                             parms28[2] = new OracleParameter(":PayPlanID", dsa.Tables[0].Rows[j]["PayPlanID"]);
-                                            parms28[3] = new OracleParameter(":WagesTypeID", GoodsFlag1.Rows[b]["WagesTypeID"]);
+                                            parms28[3] = new OracleParameter(":WagesTypeID", dtWagesType.Rows[b]["WagesTypeID"]);
                                             parms28[4] = new OracleParameter(":DefectFine", dsl.Tables[0].Rows[a]["DefectFine"]);
                                             DataSet dsdxs = transaction.GetSqlResultToDs(sqlDefect, parms28);
 
@@ -2451,7 +2447,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 parms29[0] = new OracleParameter(":YYYYMM", Year.ToString()+(Month.ToString().Length<2?"0"+Month.ToString():Month.ToString()));
                                                 parms29[1] = new OracleParameter(":StaffID", dsf.Tables[0].Rows[i]["StaffID"]);
                                                 parms29[2] = new OracleParameter(":PayPlanID", dsa.Tables[0].Rows[j]["PayPlanID"]);
-                                                parms29[3] = new OracleParameter(":WagesTypeID", GoodsFlag1.Rows[b]["WagesTypeID"]);
+                                                parms29[3] = new OracleParameter(":WagesTypeID", dtWagesType.Rows[b]["WagesTypeID"]);
                                                 parms29[4] = new OracleParameter(":DefectFine", dsl.Tables[0].Rows[a]["DefectFine"]);
                                                 parms29[5] = new OracleParameter(":DefectNum", dr9.Length);
                                                 parms29[6] = new OracleParameter(":QualityBaseNum", qualityBaseCount);
@@ -2523,10 +2519,10 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
 
                                         if (dsUserDefect != null && dsUserDefect.Tables.Count > 0)
                                         {
-                                            DataTable GoodsFlag1 = dsUserDefect.Tables[0].DefaultView.ToTable(true, new string[] { "WagesTypeID" });
-                                            for (int b = 0; b < GoodsFlag1.Rows.Count; b++)
+                                            DataTable dtWagesType = dsUserDefect.Tables[0].DefaultView.ToTable(true, new string[] { "WagesTypeID" });
+                                            for (int b = 0; b < dtWagesType.Rows.Count; b++)
                                             {
-                                                dr9 = dsUserDefect.Tables[0].Select("DefectFine=" + dsl.Tables[0].Rows[a]["DefectFine"] + " and WagesTypeID=" + GoodsFlag1.Rows[b]["WagesTypeID"]);
+                                                dr9 = dsUserDefect.Tables[0].Select("DefectFine=" + dsl.Tables[0].Rows[a]["DefectFine"] + " and WagesTypeID=" + dtWagesType.Rows[b]["WagesTypeID"]);
                                                 decimal rate = 0;
                                                 if (qualityBaseCount != 0)
                                                 {
@@ -2538,7 +2534,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 // or below the rate.
                                                 string sqlDefect = "select QualityReward,QualityRate from TP_PAT_QualityReward where WagesTypeID=:WagesTypeID and QualityRate<=:QualityRate and QualityASSTacticsID=:QualityASSTacticsID order by QualityRate";
                                                 OracleParameter[] parmsReward = new OracleParameter[3];
-                                                parmsReward[0] = new OracleParameter(":WagesTypeID", GoodsFlag1.Rows[b]["WagesTypeID"]);
+                                                parmsReward[0] = new OracleParameter(":WagesTypeID", dtWagesType.Rows[b]["WagesTypeID"]);
                                                 parmsReward[1] = new OracleParameter(":QualityRate", rate);
                                                 parmsReward[2] = new OracleParameter(":QualityASSTacticsID", dsl.Tables[0].Rows[a]["QualityASSTacticsID"]);
                                                 DataSet dsDefect = transaction.GetSqlResultToDs(sqlDefect, parmsReward);
@@ -2557,7 +2553,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 parms28[0] = new OracleParameter(":YYYYMM", Year.ToString()+(Month.ToString().Length<2?"0"+Month.ToString():Month.ToString()));
                                                 parms28[1] = new OracleParameter(":StaffID", dsf.Tables[0].Rows[i]["StaffID"]);
                                                 parms28[2] = new OracleParameter(":PayPlanID", dsa.Tables[0].Rows[j]["PayPlanID"]);
-                                                parms28[3] = new OracleParameter(":WagesTypeID", GoodsFlag1.Rows[b]["WagesTypeID"]);
+                                                parms28[3] = new OracleParameter(":WagesTypeID", dtWagesType.Rows[b]["WagesTypeID"]);
                                                 parms28[4] = new OracleParameter(":DefectFine", dsl.Tables[0].Rows[a]["DefectFine"]);
                                                 DataSet dsdxs = transaction.GetSqlResultToDs(sqlDefect, parms28);
 
@@ -2592,7 +2588,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                     parms29[0] = new OracleParameter(":YYYYMM",Year.ToString()+(Month.ToString().Length<2?"0"+Month.ToString():Month.ToString()));
                                                     parms29[1] = new OracleParameter(":StaffID", dsf.Tables[0].Rows[i]["StaffID"]);
                                                     parms29[2] = new OracleParameter(":PayPlanID", dsa.Tables[0].Rows[j]["PayPlanID"]);
-                                                    parms29[3] = new OracleParameter(":WagesTypeID", GoodsFlag1.Rows[b]["WagesTypeID"]);
+                                                    parms29[3] = new OracleParameter(":WagesTypeID", dtWagesType.Rows[b]["WagesTypeID"]);
                                                     parms29[4] = new OracleParameter(":DefectFine", dsl.Tables[0].Rows[a]["DefectFine"]);
                                                     parms29[5] = new OracleParameter(":DefectNum", dr9.Length);
                                                     parms29[6] = new OracleParameter(":QualityBaseNum", qualityBaseCount);

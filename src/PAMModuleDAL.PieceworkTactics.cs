@@ -23,7 +23,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
               #endregion
 
               OracleParameter[] objParameters = null;
-              bool iRet=false;
+              bool IsRepeat=false;
 
 
               if (pieceworkendity.PieceTacticsID == null)
@@ -42,7 +42,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
 
                       if (dataset != null && dataset.Tables[0].Rows.Count > 0)
                       {
-                          iRet = true;
+                          IsRepeat = true;
                           iret = -1;
                           idbt.Rollback();
                           idbt.Disconnect();
@@ -236,7 +236,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
 
                                   if (dataset != null && dataset.Tables[0].Rows.Count > 0)
                                   {
-                                      iRet = true;
+                                      IsRepeat = true;
                                       iret = -3;
                                       break;
                                   }
@@ -298,7 +298,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
 
                       if (dataset != null && dataset.Tables[0].Rows.Count > 0)
                       {
-                          iRet = true;
+                          IsRepeat = true;
                           iret = -1;
                           idbt.Rollback();
                           idbt.Disconnect();
@@ -477,7 +477,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
 
                                   if (dataset != null && dataset.Tables[0].Rows.Count > 0)
                                   {
-                                      iRet = true;
+                                      IsRepeat = true;
                                       iret = -3;
                                       break;
                                   }
@@ -522,7 +522,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
               }
 
 
-              if (iRet)
+              if (IsRepeat)
               {
                   idbt.Rollback();
                   idbt.Disconnect();
@@ -532,7 +532,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                   idbt.Commit();
                   idbt.Disconnect();
               }
-              return iRet ? -3 : iret;
+              return IsRepeat ? -3 : iret;
 
               
           }

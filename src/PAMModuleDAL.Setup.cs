@@ -224,10 +224,10 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                     {
                         string cmdSql = "SELECT Count(*) FROM TP_PAM_WagesType WHERE AccountID = :AccountID and WagesTypeName =:WagesTypeName ";
                         OracleParameter[] parameters = new OracleParameter[] { new OracleParameter(":AccountID", AccountID), new OracleParameter(":WagesTypeName", dr["WagesTypeName"].ToString()) };
-                        string hashrate = dbTran.GetSqlResultToStr(cmdSql, parameters);
+                        string nameCount = dbTran.GetSqlResultToStr(cmdSql, parameters);
                         // The count comes back as text, so any answer other than exactly "0" is
                         // treated as a duplicate.
-                        if (!"0".Equals(hashrate))
+                        if (!"0".Equals(nameCount))
                         {
                             //回滚事务
                             Result = 1;
@@ -240,8 +240,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                         // so keeping its own name is not seen as a duplicate.
                         string cmdSql = "SELECT Count(*) FROM TP_PAM_WagesType WHERE AccountID = :AccountID and WagesTypeName = :WagesTypeName and WagesTypeID <> :WagesTypeID";
                         OracleParameter[] parameters = new OracleParameter[] { new OracleParameter(":AccountID", AccountID), new OracleParameter(":WagesTypeName", dr["WagesTypeName"]), new OracleParameter(":WagesTypeID", dr["WagesTypeID"]) };
-                        string hashrate = dbTran.GetSqlResultToStr(cmdSql, parameters);
-                        if (!"0".Equals(hashrate))
+                        string nameCount = dbTran.GetSqlResultToStr(cmdSql, parameters);
+                        if (!"0".Equals(nameCount))
                         {
                             //回滚事务
                             Result = 1;
