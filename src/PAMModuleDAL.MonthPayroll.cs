@@ -2677,7 +2677,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                     parmsInsert3[2] = new OracleParameter(":Piecework", OracleDbType.Decimal, sumPiecework,ParameterDirection.Input);
                                     parmsInsert3[3] = new OracleParameter(":DamageSubsidy", OracleDbType.Decimal, sumDamageSubsidy,ParameterDirection.Input);
                                     parmsInsert3[4] = new OracleParameter(":RepairSubsidy", OracleDbType.Decimal, sumRepainSubsidy,ParameterDirection.Input);
-                                    parmsInsert3[5] = new OracleParameter(":QualityEXA", OracleDbType.Decimal, sumQualityASS/Convert.ToDecimal(len),ParameterDirection.Input);
+                                    parmsInsert3[5] = new OracleParameter(":QualityEXA", OracleDbType.Decimal, sumQualityASS/len,ParameterDirection.Input);
                                     parmsInsert3[6] = new OracleParameter(":AdminEXA", OracleDbType.Decimal, sumQualityEXAInfo,ParameterDirection.Input);
                                     parmsInsert3[7] = new OracleParameter(":ADAmount", OracleDbType.Decimal, 0,ParameterDirection.Input);
                                     parmsInsert3[8] = new OracleParameter(":TotalAmount", OracleDbType.Decimal, totalAmount,ParameterDirection.Input);

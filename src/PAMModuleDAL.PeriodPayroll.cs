@@ -1067,9 +1067,9 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 {
                                                     dStandardWages = Convert.ToDecimal(rwError2[0]["StandardWages"]);
                                                     dDamageSubsidyRate = Convert.ToDecimal(rwError2[0]["DamageSubsidyRate"]);
-                                                    dDamageSubsidyAmount = Convert.ToDecimal(dStandardWages) * dDamageSubsidyRate;
+                                                    dDamageSubsidyAmount = dStandardWages * dDamageSubsidyRate;
                                                 }
-                                                dDamageSubsidyTotalAmount = Convert.ToDecimal(iDamageNum * dStandardWages * dDamageSubsidyRate);
+                                                dDamageSubsidyTotalAmount = iDamageNum * dStandardWages * dDamageSubsidyRate;
 
                                                 dDamageSubsidyTotal = dDamageSubsidyTotal + dDamageSubsidyTotalAmount;
                                             }
@@ -1773,9 +1773,9 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                                 {
                                                     dStandardWages = Convert.ToDecimal(rwError2[0]["StandardWages"]);
                                                     dDamageSubsidyRate = Convert.ToDecimal(rwError2[0]["DamageSubsidyRate"]);
-                                                    dDamageSubsidyAmount = Convert.ToDecimal(dStandardWages) * dDamageSubsidyRate;
+                                                    dDamageSubsidyAmount = dStandardWages * dDamageSubsidyRate;
                                                 }
-                                                dDamageSubsidyTotalAmount = Convert.ToDecimal(iDamageNum * dStandardWages * dDamageSubsidyRate);
+                                                dDamageSubsidyTotalAmount = iDamageNum * dStandardWages * dDamageSubsidyRate;
 
                                                 dDamageSubsidyTotal = dDamageSubsidyTotal + dDamageSubsidyTotalAmount;
                                             }
@@ -2060,7 +2060,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PAMModuleService
                                 DataTable dt1 = ds1.Tables[0].DefaultView.ToTable(true, "WagesTypeID");
                                 for (int t = 0; t < dt1.Rows.Count; t++)
                                 {
-                                    decimal dDefectFineL = 0 * 0m;
+                                    decimal dDefectFineL = 0;
                                     decimal dDefectFine = 0;
                                     int iBase = 0;
                                     //基础的品种和工序来读取总已产量值

@@ -61,12 +61,12 @@ namespace PAMModuleService.Tests
         {
             Produce("2026-03-10", 31, 71, (1, "1001", 1), (2, "1002", 1), (3, "1003", 1), (4, "1004", 7));
             Produce("2026-03-10", 31, 72, (5, "1005", 1), (6, "1006", 1));
-            Produce("2026-03-10", 33, 73, Enumerable(11, 1001, 10));
+            Produce("2026-03-10", 33, 73, Consecutive(11, 1001, 10));
             Exec(@"insert into TP_PM_Defect (ProductionDefectID, ProductionDataID, BarCode, GoodsID, DefectUserID, DefectFine, AccountID, ValueFlag, CreateTime)
                    values (1, 4, '1004', 21, 71, 41, 1, 1, '2026-03-10 11:00')");
         }
 
-        protected static (int, string, int)[] Enumerable(int firstID, int firstBarCode, int count)
+        protected static (int, string, int)[] Consecutive(int firstID, int firstBarCode, int count)
         {
             (int, string, int)[] rows = new (int, string, int)[count];
             for (int i = 0; i < count; i++)
